@@ -132,7 +132,7 @@ namespace PantryDeskCore.Backup
             if (AppConfig.IsDemoMode)
                 return CloudBackupRunOutcome.Skipped();
 
-            // Idle and AutoBackup still run when routine backup is disabled; only RoutineInterval
+            // Idle and AutoBackup still run when routine backup is disabled; only Interval
             // and Shutdown are suppressed.
             if (ShouldSkipAutomatic(trigger) && !IsAlwaysAvailable(trigger))
                 return CloudBackupRunOutcome.Skipped();
@@ -316,7 +316,7 @@ namespace PantryDeskCore.Backup
         }
 
         private static bool IsAutomaticGated(CloudBackupTrigger trigger) =>
-            trigger is CloudBackupTrigger.RoutineInterval or CloudBackupTrigger.Shutdown
+            trigger is CloudBackupTrigger.Interval or CloudBackupTrigger.Shutdown
                 or CloudBackupTrigger.AutoBackup or CloudBackupTrigger.Idle;
 
         /// <summary>

@@ -9,5 +9,6 @@ public enum CloudBackupRunResult
     AlreadyUpToDate,
     Failed,
     Skipped,
-    Canceled
+    Canceled,
+    Terminal396Deferred
 }

@@ -10,5 +10,7 @@ public enum CloudBackupTrigger
     Manual,
     Shutdown,
     StartupPreAuth,
-    StartupPostAuth
+    StartupPostAuth,
+    AutoBackup,
+    Idle
 }
