@@ -224,7 +224,7 @@ public partial class App : Application
             () => _appViewModel.ModalService.WaitForCloudBackupChoiceAsync(vm));
         await Dispatcher.UIThread.InvokeAsync(() => _appViewModel.ModalService.HideCloudBackup());
 
-        if (choice == CloudBackupDialogChoice.UploadNow)
+        if (choice == CloudBackupDialogChoice.Backup)
         {
             var outcome = await modalRunner.TryShutdownBackupOnceAsync().ConfigureAwait(false);
             if (outcome.IsSuccess)
@@ -240,7 +240,7 @@ public partial class App : Application
             return;
         }
 
-        // Any choice other than UploadNow closes without uploading.
+        // Any choice other than Backup closes without uploading.
         await AllowShutdownAndCloseAsync(window).ConfigureAwait(false);
     }
 
@@ -308,7 +308,7 @@ public partial class App : Application
                 appViewModel.BackupPassphraseService,
                 appViewModel.BackupPassphraseStore).RunAsync(_callbacks!).ConfigureAwait(true);
 
-            if (outcome.Shell == MainShell.Closed)
+            if (outcome.Shell == MainShell.Exit)
             {
                 await Dispatcher.UIThread.InvokeAsync(() => desktop.Shutdown(0));
             }

@@ -159,7 +159,7 @@ public sealed class CloudBackupIntervalService : IDisposable
 
                         // The orchestrator call gets no token, so cancellation cannot break off a
                         // backup that has already started.
-                        var outcome = await _orchestrator.RunAsync(CloudBackupTrigger.Scheduled).ConfigureAwait(false);
+                        var outcome = await _orchestrator.RunAsync(CloudBackupTrigger.Interval).ConfigureAwait(false);
 
                         if (outcome.IsSuccess && _onBackupCompleted is not null)
                         {

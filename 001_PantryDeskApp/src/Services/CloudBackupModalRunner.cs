@@ -79,7 +79,7 @@ public sealed class CloudBackupModalRunner
                             trigger,
                             MaxAttempts,
                             cancellationToken: cancellationToken,
-                            onAttempt: async (attempt, maxAttempts) =>
+                            onAttemptStartingAsync: async (attempt, maxAttempts) =>
                             {
                                 // Attempt 1 shows "Backing up…"; attempt 2 of 3 shows "Retrying…
                                 // (2/3)".
@@ -102,7 +102,7 @@ public sealed class CloudBackupModalRunner
                     return CloudBackupRunOutcome.Canceled();
                 }
 
-                if (outcome.Result == CloudBackupRunResult.UpToDate)
+                if (outcome.Result == CloudBackupRunResult.AlreadyUpToDate)
                 {
                     // Only success results wait for the floor; failures and cancellation show at
                     // once.
@@ -176,7 +176,7 @@ public sealed class CloudBackupModalRunner
         try
         {
             return await _orchestrator.RunAsync(
-                    CloudBackupTrigger.Sync,
+                    CloudBackupTrigger.Manual,
                     timeoutCts.Token)
                 .ConfigureAwait(false);
         }
@@ -184,7 +184,7 @@ public sealed class CloudBackupModalRunner
         {
             return new CloudBackupRunOutcome
             {
-                Result = CloudBackupRunResult.Error,
+                Result = CloudBackupRunResult.Failed,
                 IsTransientFailure = true
             };
         }

@@ -12,7 +12,7 @@ namespace PantryDeskApp.Startup;
 
 /// <summary>
 /// Avalonia implementation of <see cref="IStartupCallbacks"/>:
-/// inline login screen, modal prompts, and restore wizard for <see cref="StartupCoordinator"/>.
+/// inline login screen, modal prompts, and restore wizard for <see cref="ApplicationStartup"/>.
 /// </summary>
 public sealed class AvaloniaStartupCallbacks : IStartupCallbacks
 {
@@ -107,9 +107,9 @@ public sealed class AvaloniaStartupCallbacks : IStartupCallbacks
             (RestorePassphraseModalChoice choice, string? passphrase) = await Dispatcher.UIThread.InvokeAsync(
                 () => _app.ModalService.WaitForRestorePassphraseChoiceAsync(vm)).ConfigureAwait(false);
 
-            // Decrypt with an empty passphrase is treated like cancel, so callers see null in both
+            // Unlock with an empty passphrase is treated like cancel, so callers see null in both
             // cases.
-            return choice == RestorePassphraseModalChoice.Decrypt && !string.IsNullOrEmpty(passphrase)
+            return choice == RestorePassphraseModalChoice.Unlock && !string.IsNullOrEmpty(passphrase)
                 ? passphrase
                 : null;
         }

@@ -6,7 +6,6 @@ using ReactiveUI;
 using PantryDeskCore.Backup;
 using PantryDeskCore.Data;
 using PantryDeskApp.ViewModels.Admin;
-using PantryDeskApp.ViewModels.Config;
 
 namespace PantryDeskApp.ViewModels;
 

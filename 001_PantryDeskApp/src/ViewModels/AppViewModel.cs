@@ -97,14 +97,14 @@ public sealed class AppViewModel : ReactiveObject
         Shell = new AppShellViewModel();
 
         NavigateToCheckInCommand = ReactiveCommand.Create(NavigateToCheckInTab);
-        NavigateToAppointmentsCommand = ReactiveCommand.Create(() => ActiveTab = _sessionTabs.GetOrCreate<AppointmentsViewModel>(ShellTab.Appointments));
+        NavigateToAppointmentsCommand = ReactiveCommand.Create(() => { ActiveTab = _sessionTabs.GetOrCreate<AppointmentsViewModel>(ShellTab.Appointments); });
         NavigateToAdminCommand = ReactiveCommand.Create(
-            () => ActiveTab = _sessionTabs.GetOrCreate<AdminViewModel>(ShellTab.Admin),
+            () => { ActiveTab = _sessionTabs.GetOrCreate<AdminViewModel>(ShellTab.Admin); },
             Shell.WhenAnyValue(x => x.IsAdmin));
-        NavigateToHouseholdsCommand = ReactiveCommand.Create(() => ActiveTab = _sessionTabs.GetOrCreate<HouseholdsViewModel>(ShellTab.Households));
-        NavigateToReportsCommand = ReactiveCommand.Create(() => ActiveTab = _sessionTabs.GetOrCreate<ReportsViewModel>(ShellTab.Reports));
-        NavigateToServiceHistoryCommand = ReactiveCommand.Create(() => ActiveTab = _sessionTabs.GetOrCreate<ServiceHistoryViewModel>(ShellTab.ServiceHistory));
-        NavigateToHelpCommand = ReactiveCommand.Create(() => ActiveTab = _sessionTabs.GetOrCreate<HelpViewModel>(ShellTab.Help));
+        NavigateToHouseholdsCommand = ReactiveCommand.Create(() => { ActiveTab = _sessionTabs.GetOrCreate<HouseholdsViewModel>(ShellTab.Households); });
+        NavigateToReportsCommand = ReactiveCommand.Create(() => { ActiveTab = _sessionTabs.GetOrCreate<ReportsViewModel>(ShellTab.Reports); });
+        NavigateToServiceHistoryCommand = ReactiveCommand.Create(() => { ActiveTab = _sessionTabs.GetOrCreate<ServiceHistoryViewModel>(ShellTab.ServiceHistory); });
+        NavigateToHelpCommand = ReactiveCommand.Create(() => { ActiveTab = _sessionTabs.GetOrCreate<HelpViewModel>(ShellTab.Help); });
         PrintFormsCommand = ReactiveCommand.Create(ModalService.ShowPrintForms);
         OpenDeveloperOptionsCommand = ReactiveCommand.Create(
             () => ModalService.ShowDeveloperOptions(UpdateService),
@@ -255,7 +255,7 @@ public sealed class AppViewModel : ReactiveObject
 
     public async Task RunRepairSetupWizardAsync()
     {
-        var wizard = new GetStartedWizardViewModel(GetStartedWizardMode.RepairConfiguration);
+        var wizard = new GetStartedWizardViewModel(GetStartedWizardMode.Repair);
         NavigateToStartupFlow(wizard);
 
         // The wizard's completion resumes on the UI thread; any outcome other than Completed with
@@ -302,7 +302,7 @@ public sealed class AppViewModel : ReactiveObject
         {
             var backupModal = new CloudBackupModalRunner(ModalService, BackupPassphraseService, BackupPassphraseStore, b2Config);
             await backupModal
-                .RunVisibleBackupAsync(CloudBackupTrigger.Logout)
+                .RunVisibleBackupAsync(CloudBackupTrigger.LogOut)
                 .ConfigureAwait(true);
             await Shell.RefreshBackupStatusAsync(b2Config).ConfigureAwait(true);
         }
@@ -514,7 +514,7 @@ public sealed class AppViewModel : ReactiveObject
             try
             {
                 var backupResult = await newerBackupTask.ConfigureAwait(true);
-                if (backupResult.Kind == NewerCloudBackupDetectionKind.AvailableAndNewer)
+                if (backupResult.Kind == NewerCloudBackupDetectionKind.Prompt)
                 {
                     newerEntry = backupResult.Entry;
                 }
@@ -730,7 +730,7 @@ public sealed class AppViewModel : ReactiveObject
                 BackupPassphraseService,
                 BackupPassphraseStore,
                 b2Config,
-                CloudBackupTrigger.PostAuthCatchUp)
+                CloudBackupTrigger.StartupPostAuth)
             .ConfigureAwait(false);
 
         await Shell.RefreshBackupStatusAsync(b2Config).ConfigureAwait(false);

@@ -36,7 +36,7 @@ public sealed class AppointmentsViewModel : ViewModelBase
         FutureAppointments = [];
 
         // Complete, Cancel and Edit stay disabled until a row is selected; Add needs no selection.
-        var canAct = this.WhenAnyValue(x => x.SelectedAppointmentId, id => id is not null);
+        var canAct = this.WhenAnyValue(x => x.SelectedAppointmentId, selector: id => id is not null);
 
         CompleteCommand  = ReactiveCommand.CreateFromTask(ExecuteCompleteAsync, canAct);
         CancelCommand    = ReactiveCommand.CreateFromTask(ExecuteCancelAsync, canAct);

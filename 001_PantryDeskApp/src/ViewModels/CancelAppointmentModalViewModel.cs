@@ -173,7 +173,7 @@ public sealed class CancelAppointmentModalViewModel : ViewModelBase
             {
                 _completion.TrySetResult(true);
             },
-            overrideStatus: status)
+            explicitStatus: status)
             .ConfigureAwait(false);
     }
 

@@ -198,7 +198,7 @@ public sealed class CheckInModalViewModel : ViewModelBase
             {
                 _completion.TrySetResult(true);
             },
-            overrideStatus: "Completed")
+            explicitStatus: "Completed")
             .ConfigureAwait(false);
     }
 

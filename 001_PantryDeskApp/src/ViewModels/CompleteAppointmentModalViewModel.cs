@@ -164,7 +164,7 @@ namespace PantryDeskApp.ViewModels
         {
             await _form.TrySaveAsync(
                     onSuccess: () => _completion.TrySetResult(true),
-                    statusOverride: "Completed")
+                    explicitStatus: "Completed")
                 .ConfigureAwait(false);
         }
 

@@ -148,7 +148,7 @@ public sealed class DeckScanViewModel: ViewModelBase
 
             // Invalid codes get feedback but are kept out of the recent list, so stray keystrokes
             // or unknown formats do not push real visits off it.
-            if (result.Status != DeckScanStatus.Invalid)
+            if (result.Status != DeckScanStatus.InvalidBarcode)
                 AddRecentScan(result);
         });
     }
@@ -163,19 +163,19 @@ public sealed class DeckScanViewModel: ViewModelBase
                 LastResultDetail = FormatSuccessDetail(result.CreatedEvent);
                 break;
 
-            case DeckScanStatus.Duplicate:
+            case DeckScanStatus.DuplicateToday:
                 ScanFeedbackType = ScanFeedbackType.Warning;
                 ScanFeedback = "Already recorded today.";
                 LastResultDetail = result.HouseholdName ?? string.Empty;
                 break;
 
-            case DeckScanStatus.NotFound:
+            case DeckScanStatus.HouseholdNotFound:
                 ScanFeedbackType = ScanFeedbackType.Error;
                 ScanFeedback = "Household not found.";
                 LastResultDetail = string.Empty;
                 break;
 
-            case DeckScanStatus.Invalid:
+            case DeckScanStatus.InvalidBarcode:
                 ScanFeedbackType = ScanFeedbackType.Error;
                 ScanFeedback = "Scan a household or member code (e.g. H00001).";
                 LastResultDetail = string.Empty;
@@ -226,7 +226,7 @@ public sealed class DeckScanViewModel: ViewModelBase
             BadgeKind = result.Status switch
             {
                 DeckScanStatus.Success => "Success",
-                DeckScanStatus.Duplicate => "Warning",
+                DeckScanStatus.DuplicateToday => "Warning",
                 _ => "Error"
             }
         };
@@ -245,7 +245,7 @@ public sealed class DeckScanViewModel: ViewModelBase
     /// </summary>
     private static string GetHistoryHouseholdName(DeckScanResult result)
     {
-        if (result.Status == DeckScanStatus.Duplicate)
+        if (result.Status == DeckScanStatus.DuplicateToday)
             return result.HouseholdName ?? "Unknown";
 
         if (result.Status == DeckScanStatus.Success && result.CreatedEvent is not null)
@@ -264,8 +264,8 @@ public sealed class DeckScanViewModel: ViewModelBase
 
         return result.Status switch
         {
-            DeckScanStatus.NotFound => "Not found",
-            DeckScanStatus.Invalid => "Invalid code",
+            DeckScanStatus.HouseholdNotFound => "Not found",
+            DeckScanStatus.InvalidBarcode => "Invalid code",
             DeckScanStatus.Error => "Error",
             _ => "—"
         };
@@ -274,9 +274,9 @@ public sealed class DeckScanViewModel: ViewModelBase
     private static string GetStatusBadge(DeckScanStatus status) => status switch
     {
         DeckScanStatus.Success => "Recorded",
-        DeckScanStatus.Duplicate => "Duplicate",
-        DeckScanStatus.NotFound => "Not found",
-        DeckScanStatus.Invalid => "Invalid",
+        DeckScanStatus.DuplicateToday => "Duplicate",
+        DeckScanStatus.HouseholdNotFound => "Not found",
+        DeckScanStatus.InvalidBarcode => "Invalid",
         DeckScanStatus.Error => "Error",
         _ => "—"
     };

@@ -122,7 +122,7 @@ public sealed class GetStartedPantryInfoStepViewModel: ViewModelBase, IGetStarte
         draft.Phone = Phone;
         draft.StreetAddress = StreetAddress;
         draft.MailingAddress = MailingAddress;
-        return GetStartedStepSaveResult.Saved;
+        return GetStartedStepSaveResult.Valid;
     }
 
     private void LoadFromDatabaseIfPresent()

@@ -211,37 +211,37 @@ public sealed class GetStartedPasswordsStepViewModel : ViewModelBase, IGetStarte
         if (EntryPassword.Length < MinPasswordLength)
         {
             ErrorMessage = $"Entry password must be at least {MinPasswordLength} characters long.";
-            return GetStartedStepSaveResult.FailedValidation;
+            return GetStartedStepSaveResult.Invalid;
         }
 
         if (EntryPassword != EntryPasswordConfirm)
         {
             ErrorMessage = "Entry password confirmation does not match.";
-            return GetStartedStepSaveResult.FailedValidation;
+            return GetStartedStepSaveResult.Invalid;
         }
 
         if (AdminPassword.Length < MinPasswordLength)
         {
             ErrorMessage = $"Admin password must be at least {MinPasswordLength} characters long.";
-            return GetStartedStepSaveResult.FailedValidation;
+            return GetStartedStepSaveResult.Invalid;
         }
 
         if (AdminPassword != AdminPasswordConfirm)
         {
             ErrorMessage = "Admin password confirmation does not match.";
-            return GetStartedStepSaveResult.FailedValidation;
+            return GetStartedStepSaveResult.Invalid;
         }
 
         if (DeckPassword.Length < MinPasswordLength)
         {
             ErrorMessage = $"Deck password must be at least {MinPasswordLength} characters long.";
-            return GetStartedStepSaveResult.FailedValidation;
+            return GetStartedStepSaveResult.Invalid;
         }
 
         if (DeckPassword != DeckPasswordConfirm)
         {
             ErrorMessage = "Deck password confirmation does not match.";
-            return GetStartedStepSaveResult.FailedValidation;
+            return GetStartedStepSaveResult.Invalid;
         }
 
         // The draft is written before the identical-password check, so a warning result still
@@ -255,10 +255,10 @@ public sealed class GetStartedPasswordsStepViewModel : ViewModelBase, IGetStarte
         if (EntryPassword == AdminPassword)
         {
             WarningMessage = "Entry and Admin passwords are identical. Consider using different passwords for better security.";
-            return GetStartedStepSaveResult.SucceededWithWarning;
+            return GetStartedStepSaveResult.ValidWithWarning;
         }
 
-        return GetStartedStepSaveResult.Succeeded;
+        return GetStartedStepSaveResult.Valid;
     }
 
     /// <summary>

@@ -9,7 +9,7 @@ namespace PantryDeskApp.ViewModels;
 
 /// <summary>
 /// Steps through a fixed list of step view models that share one draft, and ends by setting
-/// Completion to either Completed with the draft or CancelledToEntry.
+/// Completion to either Completed with the draft or Cancelled.
 /// </summary>
 public sealed class GetStartedWizardViewModel : ViewModelBase
 {
@@ -86,12 +86,12 @@ public sealed class GetStartedWizardViewModel : ViewModelBase
     {
         return mode switch
         {
-            GetStartedWizardMode.FirstRun => new IGetStartedStepViewModel[]
+            GetStartedWizardMode.Create => new IGetStartedStepViewModel[]
             {
                 new GetStartedPasswordsStepViewModel(),
-                new GetStartedPantryInfoStepViewModel(isPreLogin: false)
+                new GetStartedPantryInfoStepViewModel(loadFromExistingDatabase: false)
             },
-            GetStartedWizardMode.PostLogin => new IGetStartedStepViewModel[]
+            GetStartedWizardMode.Repair => new IGetStartedStepViewModel[]
             {
                 new GetStartedPasswordsStepViewModel()
             },
@@ -118,7 +118,7 @@ public sealed class GetStartedWizardViewModel : ViewModelBase
         }
 
         var result = step.TrySaveToDraft(_draft);
-        if (result == GetStartedStepSaveResult.FailedValidation)
+        if (result == GetStartedStepSaveResult.Invalid)
         {
             return;
         }
@@ -126,7 +126,7 @@ public sealed class GetStartedWizardViewModel : ViewModelBase
         // When a save ends with a warning, the first Continue only shows the message; the user
         // must press Continue again to move on. Each press saves again, and that call clears the
         // message first.
-        if (result == GetStartedStepSaveResult.SucceededWithWarning && !_pendingPasswordWarningAcknowledgment)
+        if (result == GetStartedStepSaveResult.ValidWithWarning && !_pendingPasswordWarningAcknowledgment)
         {
             _pendingPasswordWarningAcknowledgment = true;
             return;
@@ -161,7 +161,7 @@ public sealed class GetStartedWizardViewModel : ViewModelBase
     private void CancelToEntryScreen()
     {
         _pendingPasswordWarningAcknowledgment = false;
-        _completion.TrySetResult(new GetStartedWizardResult(GetStartedWizardOutcome.CancelledToEntry));
+        _completion.TrySetResult(new GetStartedWizardResult(GetStartedWizardOutcome.Cancelled));
     }
 
     private static IObservable<bool> CreateCanContinueObservable(IGetStartedStepViewModel? step)

@@ -112,10 +112,10 @@ public sealed class HouseholdProfileViewModel : ViewModelBase
             .WhenAnyValue(x => x.CardCount)
             .Select(c => c < 8);
         DecrementCardCountCommand = ReactiveCommand.Create(
-            () => CardCount--,
+            () => { CardCount--; },
             canDecrementCards);
         IncrementCardCountCommand = ReactiveCommand.Create(
-            () => CardCount++,
+            () => { CardCount++; },
             canIncrementCards);
         PrintIdCardsCommand = ReactiveCommand.CreateFromTask(ExecutePrintIdCardsAsync);
         RequestDeletePrintLineCommand = ReactiveCommand.Create<int>(lineId => PendingDeletePrintLineId = lineId);
@@ -883,7 +883,7 @@ public sealed class HouseholdProfileViewModel : ViewModelBase
     private async Task ReloadServiceHistoryAsync()
     {
         var history = await _profileService
-            .GetServiceHistoryAsync(HouseholdId)
+            .GetServiceHistoryAsync(HouseholdId, null, null)
             .ConfigureAwait(true);
 
         AllServiceHistory.Clear();

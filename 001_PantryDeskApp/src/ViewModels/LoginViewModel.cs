@@ -153,10 +153,10 @@ public sealed class LoginViewModel : ViewModelBase {
     }
 
     /// <summary>First-run path: tell the orchestrator to route to CreateDatabase.</summary>
-    private void ExecuteGetStarted() => _completion.TrySetResult(new EntryScreenResult(EntryScreenOutcome.RouteToCreateDatabase));
+    private void ExecuteGetStarted() => _completion.TrySetResult(new EntryScreenResult(EntryScreenOutcome.GetStarted));
 
     /// <summary>First-run path: tell the orchestrator to route into the full restore wizard.</summary>
-    private void ExecuteRestore() => _completion.TrySetResult(new EntryScreenResult(EntryScreenOutcome.RouteToRestore));
+    private void ExecuteRestore() => _completion.TrySetResult(new EntryScreenResult(EntryScreenOutcome.Restore));
 
     private async Task ExecuteTryDemoModeAsync() {
         ErrorMessage = string.Empty;
@@ -180,7 +180,7 @@ public sealed class LoginViewModel : ViewModelBase {
             SessionManager.Login("Admin");
             StatusMessage = string.Empty;
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => _app.NavigateToCheckIn("Admin"));
-            _completion.TrySetResult(new EntryScreenResult(EntryScreenOutcome.DemoEntered, "Admin"));
+            _completion.TrySetResult(new EntryScreenResult(EntryScreenOutcome.Demo, "Admin"));
         } catch (Exception ex) {
             AppConfig.ExitDemoMode();
             ErrorMessage = "Could not start demo mode: " + ex.Message;
@@ -217,7 +217,7 @@ public sealed class LoginViewModel : ViewModelBase {
                 // instead of opening the wizard here; in both cases completion is not set to
                 // LoggedIn.
                 if (_orchestratorAwaitingCompletion) {
-                    _completion.TrySetResult(new EntryScreenResult(EntryScreenOutcome.NeedsOrchestratorRepair));
+                    _completion.TrySetResult(new EntryScreenResult(EntryScreenOutcome.NeedsInitialSetup));
                     return;
                 }
                 StatusMessage = "Repair required…";
@@ -270,7 +270,7 @@ public sealed class LoginViewModel : ViewModelBase {
             } else {
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => _app.NavigateToCheckIn(roleName));
             }
-            _completion.TrySetResult(new EntryScreenResult(EntryScreenOutcome.LoggedIn, roleName));
+            _completion.TrySetResult(new EntryScreenResult(EntryScreenOutcome.SignedIn, roleName));
         } finally {
             IsBusy = false;
             StatusMessage = string.Empty;

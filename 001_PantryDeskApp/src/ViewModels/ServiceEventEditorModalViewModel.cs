@@ -271,7 +271,7 @@ public sealed class ServiceEventEditorModalViewModel : ViewModelBase
             // than the state's scheduled member.
             _form.ApplyEditorState(state, result.Member.Id);
             IsAwaitingHousehold = false;
-            RaisePropertyChanged(nameof(MemberHeaderText));
+            this.RaisePropertyChanged(nameof(MemberHeaderText));
         }
         catch (Exception ex)
         {
@@ -318,7 +318,7 @@ public sealed class ServiceEventEditorModalViewModel : ViewModelBase
             return;
         }
 
-        RaisePropertyChanged(e.PropertyName);
+        this.RaisePropertyChanged(e.PropertyName);
 
         switch (e.PropertyName)
         {
@@ -329,9 +329,9 @@ public sealed class ServiceEventEditorModalViewModel : ViewModelBase
             // Eligibility is not exposed here; its change is forwarded only through IsEligible and
             // EligibilityLabel.
             case nameof(ServiceEventFormOrchestrator.Eligibility):
-                RaisePropertyChanged(nameof(MemberHeaderText));
-                RaisePropertyChanged(nameof(IsEligible));
-                RaisePropertyChanged(nameof(EligibilityLabel));
+                this.RaisePropertyChanged(nameof(MemberHeaderText));
+                this.RaisePropertyChanged(nameof(IsEligible));
+                this.RaisePropertyChanged(nameof(EligibilityLabel));
                 break;
         }
     }

@@ -12,7 +12,7 @@ namespace PantryDeskApp.Views;
 /// Cancellation modal.
 /// Collects notes and commits cancellation.
 /// </summary>
-public class CancelAppointmentModal : ActivatableUserControl<CancelAppointmentModalViewModel>
+public partial class CancelAppointmentModal : ActivatableUserControl<CancelAppointmentModalViewModel>
 {
     public CancelAppointmentModal()
     {
@@ -23,15 +23,5 @@ public class CancelAppointmentModal : ActivatableUserControl<CancelAppointmentMo
     {
         base.MeasureOverride(availableSize);
         return availableSize;
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.4.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 }

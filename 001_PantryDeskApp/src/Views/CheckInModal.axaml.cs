@@ -10,7 +10,7 @@ namespace PantryDeskApp.Views;
 /// Check-in modal. Shows household identity and eligibility; lets the user
 /// pick the member, date, time and visit type and enter visit notes.
 /// </summary>
-public class CheckInModal : ActivatableUserControl<CheckInModalViewModel>
+public partial class CheckInModal : ActivatableUserControl<CheckInModalViewModel>
 {
     public CheckInModal()
     {
@@ -23,11 +23,5 @@ public class CheckInModal : ActivatableUserControl<CheckInModalViewModel>
         base.MeasureOverride(availableSize);
         // Claims all offered space so the dimming backdrop covers the whole host.
         return availableSize;
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
     }
 }

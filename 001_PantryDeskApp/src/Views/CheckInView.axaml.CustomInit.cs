@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using PantryDeskApp.Helpers;
-using PantryDeskApp.UI;
 using PantryDeskApp.ViewModels;
 using ReactiveUI;
 

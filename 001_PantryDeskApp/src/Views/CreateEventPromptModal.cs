@@ -5,7 +5,7 @@ using PantryDeskApp.ViewModels;
 
 namespace PantryDeskApp.Views;
 
-public class CreateEventPromptModal : ActivatableUserControl<CreateEventPromptViewModel>
+public partial class CreateEventPromptModal : ActivatableUserControl<CreateEventPromptViewModel>
 {
     public CreateEventPromptModal()
     {

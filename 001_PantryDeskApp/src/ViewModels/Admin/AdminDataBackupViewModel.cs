@@ -576,7 +576,7 @@ public sealed class AdminDataBackupViewModel : ViewModelBase, IDisposable
                     : "Cloud backup completed.";
                 await RunOnUiThreadAsync(() => SetCloudBackupStatus(message, true));
             }
-            else if (outcome.Result != CloudBackupRunResult.Cancelled)
+            else if (outcome.Result != CloudBackupRunResult.Canceled)
             {
                 string failureMessage = !string.IsNullOrWhiteSpace(outcome.UserMessage)
                     ? outcome.UserMessage

@@ -427,7 +427,7 @@ public sealed class MonthlyStatisticsViewModel : ViewModelBase
                 Name = label,
                 Fill = new SolidColorPaint(color),
                 Stroke = new SolidColorPaint(new SKColor(251, 245, 233)) { StrokeThickness = 1 },
-                ShowDataLabels = false,
+                DataLabelsPaint = null,
                 ToolTipLabelFormatter = _ => $"{value:N0} ({percent:0}%)"
             };
         }

@@ -302,7 +302,7 @@ public sealed class PantryDayStatisticsViewModel : ViewModelBase
                 Name = label,
                 Fill = new SolidColorPaint(color),
                 Stroke = new SolidColorPaint(new SKColor(251, 245, 233)) { StrokeThickness = 1 },
-                ShowDataLabels = false,
+                DataLabelsPaint = null,
                 ToolTipLabelFormatter = _ => $"{value:N0} ({percent:0}%)"
             };
         }

@@ -514,7 +514,7 @@ ReportChartEmptyMessageMixin.DealFullStatisticsCharts(
                 Name = name,
                 Fill = new SolidColorPaint(color),
                 Stroke = new SolidColorPaint(new SKColor(251, 245, 233)) { StrokeThickness = 1 },
-                ShowDataLabels = false,
+                DataLabelsPaint = null,
                 ToolTipLabelFormatter = _ => $"{value:N0} ({percent:0}%)"
             };
         }

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using PantryDeskApp.Helpers;
 using PantryDeskApp.ViewModels.Admin;

@@ -15,7 +15,7 @@ using Avalonia.Styling;
 
 namespace PantryDeskApp.Views.Reports;
 
-public class DeckStatsModal : UserControl
+public partial class DeckStatsModal : UserControl
 {
     public DeckStatsModal()
     {
@@ -26,15 +26,5 @@ public class DeckStatsModal : UserControl
     {
         base.MeasureOverride(availableSize);
         return availableSize;
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.4.0")]
-    [ExcludeFromCodeCoverage] 
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 }
