@@ -10,11 +10,14 @@ namespace PantryDesk.Tests;
 /// </summary>
 public abstract class TestDatabase : IDisposable
 {
-    protected TestDatabase()
+    protected TestDatabase(bool createDatabase = true)
     {
         DataDir = Directory.CreateTempSubdirectory("pantrydesk-test-").FullName;
         Environment.SetEnvironmentVariable(DatabaseManager.DataDirectoryEnvironmentVariable, DataDir);
-        DatabaseManager.InitializeDatabase().Dispose();
+        if (createDatabase)
+        {
+            DatabaseManager.InitializeDatabase().Dispose();
+        }
     }
 
     protected string DataDir { get; }
