@@ -5,6 +5,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Avalonia.Threading;
+using PantryDeskApp.Configuration;
 using PantryDeskCore.Data;
 using PantryDeskCore.Helpers;
 using PantryDeskCore.Models;
@@ -60,6 +61,9 @@ public sealed class DeckScanViewModel: ViewModelBase
     }
 
     public string Role => _role;
+
+    /// <summary>Running build's version for the footer, as in the main shell.</summary>
+    public string AppVersionDisplay { get; } = AppVersionProvider.Display;
 
     public string FoodBankName
     {

@@ -7,6 +7,12 @@ namespace PantryDeskApp.ViewModels;
 /// </summary>
 public interface IGetStartedStepViewModel
 {
+    /// <summary>Heading shown above the page.</summary>
+    string StepTitle { get; }
+
+    /// <summary>Line shown under the heading.</summary>
+    string StepDescription { get; }
+
     /// <summary>True when the page's input lets the user press Continue.</summary>
     bool CanContinue { get; }
 

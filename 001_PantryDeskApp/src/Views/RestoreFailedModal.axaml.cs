@@ -10,8 +10,8 @@ public partial class RestoreFailedModal : UserControl
 {
     public RestoreFailedModal()
     {
-        // Bindings resolve at runtime, so the data context must supply Message, RetryCommand and
-        // CancelRestoreCommand.
+        // Compiled bindings read Reason, RetryCommand and CancelCommand from
+        // RestoreFailedModalViewModel.
         InitializeComponent();
     }
 
