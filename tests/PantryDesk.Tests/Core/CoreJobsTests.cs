@@ -17,7 +17,7 @@ public sealed class CoreJobsTests : TestDatabase
         return connection;
     }
 
-    private static async Task<Household> CreateHouseholdAsync(string first = "Ada", string last = "Lovelace")
+    internal static async Task<Household> CreateHouseholdAsync(string first = "Ada", string last = "Lovelace")
     {
         var members = new List<HouseholdMember>
         {
