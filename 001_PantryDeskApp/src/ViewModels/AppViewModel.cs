@@ -250,6 +250,16 @@ public sealed class AppViewModel : ReactiveObject
         IsShellVisible = false;
         ActiveTab = null;
         TeardownSessionTabs();
+        // With no pantry database yet (a demo ended on a new computer), the entry screen's Get
+        // Started and Restore are handled by the startup flow, which ended when the demo began; it
+        // runs again and shows the entry screen itself.
+        if (PantryDeskCore.Data.AppFirstRunDetector.IsFirstRun(PantryDeskCore.Data.DatabaseManager.GetDatabasePath()))
+        {
+            _ = new ApplicationStartup(BackupPassphraseService, BackupPassphraseStore)
+                .RunAsync(new Startup.AvaloniaStartupCallbacks(this));
+            return;
+        }
+
         NavigateTo(new LoginViewModel(this));
     }
 

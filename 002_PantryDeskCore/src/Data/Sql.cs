@@ -33,9 +33,13 @@ public static class Sql
     /// </summary>
     public static string CreateLastModifiedBumpTrigger(string table, string operation)
     {
+        // The settings screens save their values again each time they open. Writing a config
+        // value that is already stored changes nothing, so it must not mark the data as changed.
+        var when = table == "config" && operation == "UPDATE" ? "WHEN OLD.value IS NOT NEW.value" : string.Empty;
         return $@"
         CREATE TRIGGER IF NOT EXISTS trg_{table}_{operation.ToLowerInvariant()}_last_modified
         AFTER {operation} ON {table}
+        {when}
         BEGIN
             UPDATE app_metadata
             SET last_modified = MAX(
