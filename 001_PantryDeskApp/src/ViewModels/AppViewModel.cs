@@ -903,7 +903,11 @@ public sealed class AppViewModel : ReactiveObject
         profile.Activator.Activate();
         try
         {
-            await profile.Completion.ConfigureAwait(true);
+            // A created household is added to the households list if that tab is already open.
+            if (await profile.Completion.ConfigureAwait(true) && HouseholdsViewModel is { } households)
+            {
+                await households.RefreshAsync().ConfigureAwait(true);
+            }
         }
         finally
         {

@@ -263,11 +263,13 @@ public sealed class AdminPurgeViewModel : ViewModelBase
                     return;
                 }
 
-                var encryptedPreFirst = await _b2BackupService.EncryptFileAsync(snapshotPath, passphrase).ConfigureAwait(false);
+                // The awaits resume on the UI thread: IsBusy drives the commands' CanExecute and the
+                // preview modal is hidden at the end, both of which only the UI thread may touch.
+                var encryptedPreFirst = await _b2BackupService.EncryptFileAsync(snapshotPath, passphrase).ConfigureAwait(true);
                 // Local-time stamp to the second, e.g. "pre-purge-20240305T142210.enc", so two
                 // purges on the same day do not share a blob name.
                 var nameFirst = "pre-purge-" + DateTime.Now.ToString("yyyyMMddTHHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".enc";
-                await _b2BackupService.UploadAsync(encryptedPreFirst, nameFirst, _b2Config).ConfigureAwait(false);
+                await _b2BackupService.UploadAsync(encryptedPreFirst, nameFirst, _b2Config).ConfigureAwait(true);
             }
             finally
             {
@@ -302,7 +304,7 @@ public sealed class AdminPurgeViewModel : ViewModelBase
             // Day-granular name, e.g. "purge-report-2024-03-05.json"; a second purge on the same
             // day reuses the name.
             var reportBlobName = "purge-report-" + DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ".json";
-            await _b2BackupService.UploadAsync(reportBytes, reportBlobName, _b2Config).ConfigureAwait(false);
+            await _b2BackupService.UploadAsync(reportBytes, reportBlobName, _b2Config).ConfigureAwait(true);
 
             // last_purge_date is written only after the report upload succeeds, so an upload
             // failure leaves the previous date in place even though rows are already gone.

@@ -1,0 +1,423 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using PantryDesk.Tests.Core;
+using PantryDeskApp.Models;
+using PantryDeskApp.ViewModels;
+using PantryDeskApp.Views;
+using PantryDeskCore.Data;
+using PantryDeskCore.Models;
+using PantryDeskCore.Security;
+using PantryDeskCore.Services;
+using static PantryDesk.Tests.App.StartupFlowTests;
+
+namespace PantryDesk.Tests.App;
+
+/// <summary>
+/// Front-desk jobs: check-in, households, new household, household profile, members, notes.
+/// </summary>
+public sealed class FrontDeskTests : TestDatabase
+{
+    private readonly AppViewModel _app;
+    private MainWindow? _window;
+
+    public FrontDeskTests()
+    {
+        SessionManager.Login("Entry");
+        _app = new AppViewModel();
+    }
+
+    public override void Dispose()
+    {
+        _app.StopCloudBackupInterval();
+        _window?.Close();
+        SessionManager.Logout();
+        base.Dispose();
+    }
+
+    /// <summary>Shows the main window, whose overlay layer holds the modals.</summary>
+    private OverlayLayer Overlay()
+    {
+        if (_window is null)
+        {
+            _window = new MainWindow { DataContext = _app };
+            _window.Show();
+            Dispatcher.UIThread.RunJobs();
+        }
+        return OverlayLayer.GetOverlayLayer(_window)!;
+    }
+
+    /// <summary>The modal on the overlay whose view model is a T other than <paramref name="previous"/>.</summary>
+    private Task<T> Modal<T>(T? previous = null) where T : class =>
+        WaitFor<T>(() => Overlay().Children.Select(c => c.DataContext).OfType<T>()
+            .FirstOrDefault(m => !ReferenceEquals(m, previous)));
+
+    /// <summary>A modal without a view model (override reason, unsaved changes).</summary>
+    private Task<TModal> Shown<TModal>(TModal? previous = null) where TModal : Control =>
+        WaitFor<TModal>(() => Overlay().Children.OfType<TModal>().FirstOrDefault(m => !ReferenceEquals(m, previous)));
+
+    private static void Click(Control modal, string label) =>
+        modal.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, label))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>The household profile modal once it has loaded.</summary>
+    private async Task<HouseholdProfileViewModel> ProfileAsync(HouseholdProfileViewModel? previous = null)
+    {
+        var profile = await Modal(previous);
+        await WaitFor<string>(() => profile.IsLoading ? null : "");
+        return profile;
+    }
+
+    private static Household Load(int householdId)
+    {
+        using var connection = DatabaseManager.GetConnection();
+        var household = HouseholdRepository.GetById(connection, householdId)!;
+        household.Members = HouseholdMemberRepository.GetByHouseholdId(connection, householdId);
+        return household;
+    }
+
+    private static IReadOnlyList<ServiceEvent> EventsOf(int householdId)
+    {
+        using var connection = DatabaseManager.GetConnection();
+        return ServiceEventRepository.GetByHouseholdId(connection, householdId);
+    }
+
+    private static async Task SaveVisitAsync(Household household, DateTime day)
+    {
+        var editor = new ServiceEventEditorService();
+        var visit = await editor.LoadForCreateAsync(household.Id, DateOnly.FromDateTime(day));
+        await editor.SaveAsync(visit with { EventStatus = "Completed", VisitType = "Shop" }, null);
+    }
+
+    private CheckInViewModel CheckIn()
+    {
+        var checkIn = new CheckInViewModel(_app, "Entry");
+        checkIn.Activator.Activate();
+        return checkIn;
+    }
+
+    [AvaloniaFact]
+    public async Task CheckInFindsByNameAndCodeShowsAlertsFirstAndSavesACompletedVisit()
+    {
+        var household = await CoreJobsTests.CreateHouseholdAsync();
+        var byron = household.Members.Single(m => m.FirstName == "Byron");
+        using (var connection = DatabaseManager.GetConnection())
+        {
+            HouseholdNoteRepository.Create(connection, new HouseholdNote
+            {
+                HouseholdId = household.Id, Content = "Bring photo ID", ShowOnCheckIn = true, CreatedAt = DateTime.UtcNow
+            });
+        }
+        Overlay();
+        var checkIn = CheckIn();
+
+        checkIn.SearchQuery = "lovelace";
+        await WaitFor<string>(() => checkIn.SearchResults.Count == 2 ? "" : null);
+        checkIn.SearchQuery = byron.MemberCode;
+        var row = await WaitFor<MemberSearchGridRow>(() => checkIn.SearchResults.Count == 1 ? checkIn.SelectedMember : null);
+        Assert.Equal(byron.Id, row.Source.Member.Id);
+
+        checkIn.CreateEventCommand.Execute().Subscribe();
+        var alert = await Modal<CheckInAlertViewModel>();
+        Assert.Equal("Bring photo ID", Assert.Single(alert.AlertNotes).Content);
+        Assert.DoesNotContain(Overlay().Children, c => c.DataContext is CheckInModalViewModel);
+        alert.DismissCommand.Execute().Subscribe();
+
+        var modal = await Modal<CheckInModalViewModel>();
+        await WaitFor<ServiceEventEditorState>(() => modal.EditorState);
+        Assert.True(modal.IsEligible);
+        modal.SelectedVisitType = "TEFAP Only";
+        modal.SaveCommand.Execute().Subscribe();
+        var visit = await WaitFor<ServiceEvent>(() => EventsOf(household.Id).SingleOrDefault());
+        Assert.Equal(("Completed", "TEFAP Only", DateTime.Today, byron.Id),
+            (visit.EventStatus, visit.VisitType, visit.EventDate.Date, visit.ScheduledForMemberId));
+        await WaitFor<string>(() => checkIn.SearchQuery == "" ? "" : null);
+
+        var panel = checkIn.RightPanelViewModel;
+        checkIn.ToggleRightPanelCommand.Execute().Subscribe();
+        Assert.NotSame(panel, checkIn.RightPanelViewModel);
+        Assert.Contains(checkIn.RightPanelViewModel, new ViewModelBase[] { checkIn.Appointments, checkIn.PantryDayStats });
+    }
+
+    [AvaloniaFact]
+    public async Task HouseholdsTabListsSearchesSortsAndCounts()
+    {
+        var ada = await CoreJobsTests.CreateHouseholdAsync();
+        await CoreJobsTests.CreateHouseholdAsync("Grace", "Hopper");
+        await SaveVisitAsync(ada, DateTime.Today);
+        var households = new HouseholdsViewModel(_app);
+        households.Activator.Activate();
+
+        await WaitFor<string>(() => households.FilteredHouseholds.Count == 2 ? "" : null);
+        Assert.Equal((2, 4, 1, 1), (households.TotalActiveHouseholds, households.TotalActiveMembers,
+            households.ActiveThisMonth, households.NewThisMonth));
+        Assert.Equal(["Ada Lovelace", "Grace Hopper"], households.FilteredHouseholds.Select(r => r.PrimaryName));
+
+        households.SortCommand.Execute("PrimaryName").Subscribe();
+        Assert.Equal(["Grace Hopper", "Ada Lovelace"], households.FilteredHouseholds.Select(r => r.PrimaryName));
+        households.SortCommand.Execute("IsEligible").Subscribe();
+        Assert.Equal([false, true], households.FilteredHouseholds.Select(r => r.IsEligible));
+
+        households.SearchQuery = "hopper";
+        var found = await WaitFor<HouseholdRow>(() => households.FilteredHouseholds.Count == 1 ? households.FilteredHouseholds[0] : null);
+        Assert.Equal("Grace Hopper", found.PrimaryName);
+    }
+
+    [AvaloniaFact]
+    public async Task NewHouseholdIsValidatedCheckedForADuplicateAddressSavedAndCheckedIn()
+    {
+        var existing = await CoreJobsTests.CreateHouseholdAsync();
+        Overlay();
+        _app.NavigateToCheckIn("Entry");
+        _app.NavigateToHouseholdsCommand.Execute().Subscribe();
+        var households = await WaitFor<HouseholdsViewModel>(() => _app.ActiveTab);
+        await WaitFor<HouseholdRow>(() => households.FilteredHouseholds.FirstOrDefault());
+
+        households.NewHouseholdCommand.Execute().Subscribe();
+        var profile = await ProfileAsync();
+        Assert.Equal("H00002", profile.HouseholdCode);
+        profile.SaveCommand.Execute().Subscribe();
+        await WaitFor<string>(() => profile.SaveErrorMessage == "At least one household member is required." ? "" : null);
+
+        profile.AddMemberCommand.Execute().Subscribe();
+        var editor = await Modal<HouseholdMemberEditorViewModel>();
+        editor.FirstNameField.Text = "Hedy";
+        editor.LastNameField.Text = "Lamarr";
+        editor.BirthdayLocal = new DateTime(1990, 11, 9);
+        editor.OmbRaceOptions.Single(o => o.Label == "White").IsChecked = true;
+        editor.SaveCommand.Execute().Subscribe();
+        await WaitFor<HouseholdMember>(() => profile.Members.FirstOrDefault());
+        profile.SaveCommand.Execute().Subscribe();
+        await WaitFor<string>(() => profile.SaveErrorMessage == "Street address is required." ? "" : null);
+
+        profile.Address = "12  main st";
+        profile.CityZip.CityText = "spokane";
+        profile.CityZip.ZipText = "99201";
+        profile.SaveCommand.Execute().Subscribe();
+        var duplicate = await Modal<AddressDuplicateViewModel>();
+        Assert.Equal(existing.HouseholdCode, duplicate.HouseholdCode);
+        duplicate.ContinueEditingCommand.Execute().Subscribe();
+
+        profile.Address = "40 Elm St";
+        profile.SaveCommand.Execute().Subscribe();
+        var prompt = await Modal<CreateEventPromptViewModel>();
+        var created = Load(prompt.HouseholdId);
+        var member = Assert.Single(created.Members);
+        Assert.Equal(("H00002", "40 ELM ST", "Hedy Lamarr"), (created.HouseholdCode, created.Address1, created.PrimaryName));
+        Assert.Equal(("M00003", true, new DateTime(1990, 11, 9)), (member.MemberCode, member.IsPrimary, member.Birthday));
+        using (var connection = DatabaseManager.GetConnection())
+        {
+            Assert.Equal(["White"], MemberRaceRepository.GetByMemberId(connection, member.Id));
+        }
+        await WaitFor<string>(() => households.FilteredHouseholds.Count == 2 ? "" : null);
+
+        prompt.YesCommand.Execute().Subscribe();
+        var checkIn = await Modal<CheckInModalViewModel>();
+        await WaitFor<ServiceEventEditorState>(() => checkIn.EditorState);
+        Assert.Equal("H00002", checkIn.HouseholdCode);
+        Assert.IsType<CheckInViewModel>(_app.ActiveTab);
+    }
+
+    [AvaloniaFact]
+    public async Task ProfileOpensFromEachTabSavesEditsAndAsksBeforeDiscarding()
+    {
+        var household = await CoreJobsTests.CreateHouseholdAsync();
+        await SaveVisitAsync(household, DateTime.Today);
+        Overlay();
+
+        var checkIn = CheckIn();
+        checkIn.SearchQuery = "ada";
+        await WaitFor<MemberSearchGridRow>(() => checkIn.SelectedMember);
+        checkIn.OpenProfileCommand.Execute().Subscribe();
+        var profile = await ProfileAsync();
+        Assert.Equal(household.Id, profile.HouseholdId);
+        foreach (var tab in new[] { "Notes", "ServiceHistory", "IdCards", "Profile" })
+        {
+            profile.SwitchTabCommand.Execute(tab).Subscribe();
+            Assert.Equal(tab, profile.ActiveTab);
+        }
+        Assert.Single(profile.FilteredServiceHistory);
+        profile.Phone = "5095550199";
+        profile.SaveCommand.Execute().Subscribe();
+        await WaitFor<string>(() => Load(household.Id).Phone == "5095550199" ? "" : null);
+
+        var households = new HouseholdsViewModel(_app);
+        households.Activator.Activate();
+        await WaitFor<HouseholdRow>(() => households.FilteredHouseholds.FirstOrDefault());
+        households.SelectHousehold(household.Id);
+        households.OpenProfileCommand.Execute().Subscribe();
+        profile = await ProfileAsync(profile);
+        profile.Unit = "Apt 2";
+        profile.CancelCommand.Execute().Subscribe();
+        var ask = await Shown<UnsavedChangesModal>();
+        Click(ask, "Keep Editing");
+        Assert.Contains(Overlay().Children, c => c.DataContext == profile);
+        profile.CancelCommand.Execute().Subscribe();
+        Click(await Shown(ask), "Discard Changes");
+        await WaitFor<string>(() => Overlay().Children.Any(c => c.DataContext == profile) ? null : "");
+        Assert.Null(Load(household.Id).Unit);
+
+        var history = new ServiceHistoryViewModel(_app);
+        history.Activator.Activate();
+        var visit = await WaitFor<ServiceEventRow>(() => history.Events.FirstOrDefault());
+        history.SelectEvent(visit.ServiceEventId);
+        history.OpenProfileCommand.Execute().Subscribe();
+        Assert.Equal(household.Id, (await ProfileAsync(profile)).HouseholdId);
+    }
+
+    [AvaloniaFact]
+    public async Task MembersChangeWithTheProfileAndAreWrittenOnlyWhenItIsSaved()
+    {
+        var household = await CoreJobsTests.CreateHouseholdAsync();
+        Overlay();
+        _app.OpenProfileCommand.Execute(household.Id).Subscribe();
+        var profile = await ProfileAsync();
+
+        profile.AddMemberCommand.Execute().Subscribe();
+        var editor = await Modal<HouseholdMemberEditorViewModel>();
+        editor.FirstNameField.Text = "byr";
+        Assert.Equal("Byron", await WaitFor<string>(() => editor.FirstNameField.Suggestions.FirstOrDefault()));
+        editor.FirstNameField.Text = "Cara";
+        Assert.Equal("Lovelace", editor.LastNameField.PlaceholderText);
+        editor.SaveCommand.Execute().Subscribe();
+        var cara = await WaitFor<HouseholdMember>(() => profile.Members.FirstOrDefault(m => m.FirstName == "Cara"));
+        Assert.Equal("Lovelace", cara.LastName);
+
+        profile.SelectMember(cara);
+        profile.EditMemberCommand.Execute().Subscribe();
+        editor = await Modal(editor);
+        editor.SelectedVeteranStatus = "Veteran";
+        editor.SaveCommand.Execute().Subscribe();
+        cara = await WaitFor<HouseholdMember>(() => profile.Members.FirstOrDefault(m => m.VeteranStatus == "Veteran"));
+        profile.SelectMember(cara);
+        profile.SetPrimaryCommand.Execute().Subscribe();
+        profile.SelectMember(profile.Members.Single(m => m.FirstName == "Byron"));
+        profile.RemoveMemberCommand.Execute().Subscribe();
+        Assert.Equal("Cara Lovelace", profile.PrimaryMemberName);
+        Assert.Equal(["Ada", "Byron"], Load(household.Id).Members.Select(m => m.FirstName));
+
+        profile.SaveCommand.Execute().Subscribe();
+        await WaitFor<string>(() => Load(household.Id).PrimaryName == "Cara Lovelace" ? "" : null);
+        var saved = Load(household.Id).Members.OrderBy(m => m.FirstName).Select(m => (m.FirstName, m.IsPrimary, m.VeteranStatus));
+        Assert.Equal([("Ada", false, null), ("Cara", true, "Veteran")], saved);
+    }
+
+    [AvaloniaFact]
+    public async Task NotesAreAddedEditedDeletedAndOnlyUnexpiredAlertsShowAtCheckIn()
+    {
+        var household = await CoreJobsTests.CreateHouseholdAsync();
+        Overlay();
+        _app.OpenProfileCommand.Execute(household.Id).Subscribe();
+        var profile = await ProfileAsync();
+        profile.SwitchTabCommand.Execute("Notes").Subscribe();
+        var notes = profile.NotesTab;
+
+        AddEditNoteViewModel? editor = null;
+        foreach (var (content, expires) in new[] { ("Peanut allergy", 7), ("Old reminder", -1), ("Temporary", 30) })
+        {
+            notes.AddNoteCommand.Execute().Subscribe();
+            editor = await Modal(editor);
+            editor.Content = content;
+            editor.ExpirationDateLocal = DateTime.Today.AddDays(expires);
+            editor.SaveCommand.Execute().Subscribe();
+            await WaitFor<HouseholdNote>(() => notes.ActiveNotes.Concat(notes.ExpiredNotes).FirstOrDefault(n => n.Content == content));
+        }
+        Assert.Equal("Old reminder", Assert.Single(notes.ExpiredNotes).Content);
+        Assert.DoesNotContain(notes.DisplayNotes, n => n.IsExpired);
+
+        notes.EditNoteCommand.Execute(notes.ActiveNotes.Single(n => n.Content == "Peanut allergy")).Subscribe();
+        editor = await Modal(editor);
+        editor.Content = "Severe peanut allergy";
+        editor.SaveCommand.Execute().Subscribe();
+        await WaitFor<HouseholdNote>(() => notes.ActiveNotes.FirstOrDefault(n => n.Content == "Severe peanut allergy"));
+        notes.DeleteNoteCommand.Execute(notes.ActiveNotes.Single(n => n.Content == "Temporary")).Subscribe();
+        using (var connection = DatabaseManager.GetConnection())
+        {
+            Assert.Equal(["Old reminder", "Severe peanut allergy"],
+                HouseholdNoteRepository.GetByHouseholdId(connection, household.Id).Select(n => n.Content).Order());
+        }
+
+        profile.CancelCommand.Execute().Subscribe();
+        var checkIn = CheckIn();
+        checkIn.SearchQuery = household.HouseholdCode;
+        await WaitFor<MemberSearchGridRow>(() => checkIn.SelectedMember);
+        checkIn.CreateEventCommand.Execute().Subscribe();
+        var alert = await Modal<CheckInAlertViewModel>();
+        Assert.Equal("Severe peanut allergy", Assert.Single(alert.AlertNotes).Content);
+    }
+
+    [AvaloniaFact]
+    public async Task SecondCheckInInAMonthNeedsAnOverrideReasonButLastMonthsVisitDoesNot()
+    {
+        var household = await CoreJobsTests.CreateHouseholdAsync();
+        await SaveVisitAsync(household, DateTime.Today.AddMonths(-1));
+        Overlay();
+        var checkIn = CheckIn();
+
+        async Task<CheckInModalViewModel> EnterCodeAsync(CheckInModalViewModel? previous)
+        {
+            checkIn.SearchQuery = household.HouseholdCode;
+            _ = checkIn.HandleSearchEnterAsync();
+            var modal = await Modal(previous);
+            await WaitFor<ServiceEventEditorState>(() => modal.EditorState);
+            return modal;
+        }
+
+        var first = await EnterCodeAsync(null);
+        Assert.True(first.IsEligible);
+        first.SaveCommand.Execute().Subscribe();
+        await WaitFor<string>(() => EventsOf(household.Id).Count == 2 ? "" : null);
+
+        var second = await EnterCodeAsync(first);
+        Assert.False(second.IsEligible);
+        second.SaveCommand.Execute().Subscribe();
+        var prompt = await Shown<OverrideRequiredModal>();
+        Click(prompt, "Cancel");
+        Assert.Equal(2, EventsOf(household.Id).Count);
+
+        second.SaveCommand.Execute().Subscribe();
+        prompt = await Shown(prompt);
+        prompt.FindControl<TextBox>("ReasonBox")!.Text = "Family emergency";
+        Click(prompt, "Confirm");
+        var extra = await WaitFor<ServiceEvent>(() => EventsOf(household.Id).FirstOrDefault(e => e.OverrideReason is not null));
+        Assert.Equal(("Completed", DateTime.Today, "Family emergency"), (extra.EventStatus, extra.EventDate.Date, extra.OverrideReason));
+    }
+
+    [AvaloniaFact]
+    public async Task SameNameOrAddressInAnotherHouseholdIsFlaggedButAnotherUnitIsNot()
+    {
+        var ada = await CoreJobsTests.CreateHouseholdAsync();
+        var grace = await new HouseholdCreationService().CreateAsync(new NewHouseholdRequest(
+            "7 Pine Rd", "", "Spokane", "WA", "99201", "", "",
+            [new() { FirstName = "Grace", LastName = "Hopper", Birthday = new DateTime(1976, 12, 9), IsPrimary = true }]));
+        Overlay();
+        _app.OpenProfileCommand.Execute(grace.Id).Subscribe();
+        var profile = await ProfileAsync();
+
+        profile.AddMemberCommand.Execute().Subscribe();
+        var editor = await Modal<HouseholdMemberEditorViewModel>();
+        editor.FirstNameField.Text = " byron ";
+        editor.LastNameField.Text = "LOVELACE";
+        editor.SaveCommand.Execute().Subscribe();
+        var sameName = await Modal<MemberDuplicateViewModel>();
+        Assert.Equal(ada.HouseholdCode, sameName.HouseholdCode);
+        sameName.SaveAnywayCommand.Execute().Subscribe();
+        await WaitFor<HouseholdMember>(() => profile.Members.FirstOrDefault(m => m.FirstName == "byron"));
+
+        profile.Address = "12 MAIN st ";
+        profile.SaveCommand.Execute().Subscribe();
+        var sameAddress = await Modal<AddressDuplicateViewModel>();
+        Assert.Equal(ada.HouseholdCode, sameAddress.HouseholdCode);
+        sameAddress.ContinueEditingCommand.Execute().Subscribe();
+        Assert.Equal("7 PINE RD", Load(grace.Id).Address1);
+
+        profile.Unit = "Apt 3";
+        profile.SaveCommand.Execute().Subscribe();
+        Assert.True(await profile.Completion);
+        var saved = Load(grace.Id);
+        Assert.Equal(("12 MAIN ST", "APT 3", 2), (saved.Address1, saved.Unit, saved.Members.Count));
+    }
+}
