@@ -1,8 +1,6 @@
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PantryDesk.Tests.Core;
 using PantryDeskApp.Configuration;
@@ -20,39 +18,11 @@ namespace PantryDesk.Tests.App;
 /// <summary>
 /// Front-desk jobs: address autocomplete, appointments, service history, deck scan.
 /// </summary>
-public sealed class FrontDeskScheduleTests : TestDatabase
+public sealed class FrontDeskScheduleTests : ShellTestBase
 {
-    private readonly AppViewModel _app;
-    private MainWindow? _window;
-
-    public FrontDeskScheduleTests()
+    public FrontDeskScheduleTests() : base("Entry")
     {
-        SessionManager.Login("Entry");
-        _app = new AppViewModel();
     }
-
-    public override void Dispose()
-    {
-        _window?.Close();
-        SessionManager.Logout();
-        base.Dispose();
-    }
-
-    /// <summary>Shows the main window, whose overlay layer holds the modals.</summary>
-    private OverlayLayer Overlay()
-    {
-        if (_window is null)
-        {
-            _window = new MainWindow { DataContext = _app };
-            _window.Show();
-            Dispatcher.UIThread.RunJobs();
-        }
-        return OverlayLayer.GetOverlayLayer(_window)!;
-    }
-
-    /// <summary>The modal on the overlay whose view model is a T, once it is shown.</summary>
-    private Task<T> Modal<T>() where T : class =>
-        WaitFor<T>(() => Overlay().Children.Select(c => c.DataContext).OfType<T>().FirstOrDefault());
 
     private static async Task<MemberSearchResult> FindAsync(string code) =>
         Assert.Single(await new CheckInService().SearchMembersAsync(code));
@@ -87,7 +57,7 @@ public sealed class FrontDeskScheduleTests : TestDatabase
         Environment.SetEnvironmentVariable(GeoapifyApiKeyProvider.EnvironmentVariableName, key);
         try
         {
-            var profile = HouseholdProfileViewModel.ForNew(_app);
+            var profile = HouseholdProfileViewModel.ForNew(AppModel);
             profile.Activator.Activate();
 
             profile.StreetField.Text = "1203 N Gr";
@@ -116,7 +86,7 @@ public sealed class FrontDeskScheduleTests : TestDatabase
     {
         var household = await CoreJobsTests.CreateHouseholdAsync();
         Overlay();
-        var appointments = new AppointmentsViewModel(_app);
+        var appointments = new AppointmentsViewModel(AppModel);
         appointments.Activator.Activate();
 
         var first = await BookAsync(appointments, household);
@@ -164,7 +134,7 @@ public sealed class FrontDeskScheduleTests : TestDatabase
         var visit = await editor.LoadForCreateAsync(household.Id, DateOnly.FromDateTime(DateTime.Today.AddDays(1)));
         await editor.SaveAsync(visit with { EventStatus = "Completed", VisitType = "Shop" }, null);
         Overlay();
-        var appointments = new AppointmentsViewModel(_app);
+        var appointments = new AppointmentsViewModel(AppModel);
         appointments.Activator.Activate();
 
         var booking = await BookAsync(appointments, household);
@@ -187,7 +157,7 @@ public sealed class FrontDeskScheduleTests : TestDatabase
     {
         var household = await CoreJobsTests.CreateHouseholdAsync();
         Overlay();
-        var history = new ServiceHistoryViewModel(_app);
+        var history = new ServiceHistoryViewModel(AppModel);
         history.Activator.Activate();
 
         foreach (var status in new[] { "Completed", "Cancelled" })
@@ -230,8 +200,8 @@ public sealed class FrontDeskScheduleTests : TestDatabase
         var household = await CoreJobsTests.CreateHouseholdAsync();
         SessionManager.Logout();
         SessionManager.Login("Deck");
-        _app.NavigateToDeckScan("Deck");
-        var deck = await WaitFor<DeckScanViewModel>(() => _app.CurrentViewModel);
+        AppModel.NavigateToDeckScan("Deck");
+        var deck = await WaitFor<DeckScanViewModel>(() => AppModel.CurrentViewModel);
 
         async Task<string> Scan(string code)
         {
@@ -251,7 +221,7 @@ public sealed class FrontDeskScheduleTests : TestDatabase
         Assert.Equal(3, deck.RecentScans.Count);
 
         deck.LogOutCommand.Execute().Subscribe();
-        await WaitFor<LoginViewModel>(() => _app.CurrentViewModel);
+        await WaitFor<LoginViewModel>(() => AppModel.CurrentViewModel);
         Assert.False(SessionManager.IsLoggedIn);
     }
 }

@@ -1,8 +1,6 @@
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PantryDesk.Tests.Core;
 using PantryDeskApp.Models;
@@ -10,7 +8,6 @@ using PantryDeskApp.ViewModels;
 using PantryDeskApp.Views;
 using PantryDeskCore.Data;
 using PantryDeskCore.Models;
-using PantryDeskCore.Security;
 using PantryDeskCore.Services;
 using static PantryDesk.Tests.App.StartupFlowTests;
 
@@ -19,45 +16,11 @@ namespace PantryDesk.Tests.App;
 /// <summary>
 /// Front-desk jobs: check-in, households, new household, household profile, members, notes.
 /// </summary>
-public sealed class FrontDeskTests : TestDatabase
+public sealed class FrontDeskTests : ShellTestBase
 {
-    private readonly AppViewModel _app;
-    private MainWindow? _window;
-
-    public FrontDeskTests()
+    public FrontDeskTests() : base("Entry")
     {
-        SessionManager.Login("Entry");
-        _app = new AppViewModel();
     }
-
-    public override void Dispose()
-    {
-        _app.StopCloudBackupInterval();
-        _window?.Close();
-        SessionManager.Logout();
-        base.Dispose();
-    }
-
-    /// <summary>Shows the main window, whose overlay layer holds the modals.</summary>
-    private OverlayLayer Overlay()
-    {
-        if (_window is null)
-        {
-            _window = new MainWindow { DataContext = _app };
-            _window.Show();
-            Dispatcher.UIThread.RunJobs();
-        }
-        return OverlayLayer.GetOverlayLayer(_window)!;
-    }
-
-    /// <summary>The modal on the overlay whose view model is a T other than <paramref name="previous"/>.</summary>
-    private Task<T> Modal<T>(T? previous = null) where T : class =>
-        WaitFor<T>(() => Overlay().Children.Select(c => c.DataContext).OfType<T>()
-            .FirstOrDefault(m => !ReferenceEquals(m, previous)));
-
-    /// <summary>A modal without a view model (override reason, unsaved changes).</summary>
-    private Task<TModal> Shown<TModal>(TModal? previous = null) where TModal : Control =>
-        WaitFor<TModal>(() => Overlay().Children.OfType<TModal>().FirstOrDefault(m => !ReferenceEquals(m, previous)));
 
     private static void Click(Control modal, string label) =>
         modal.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, label))
@@ -94,7 +57,7 @@ public sealed class FrontDeskTests : TestDatabase
 
     private CheckInViewModel CheckIn()
     {
-        var checkIn = new CheckInViewModel(_app, "Entry");
+        var checkIn = new CheckInViewModel(AppModel, "Entry");
         checkIn.Activator.Activate();
         return checkIn;
     }
@@ -148,7 +111,7 @@ public sealed class FrontDeskTests : TestDatabase
         var ada = await CoreJobsTests.CreateHouseholdAsync();
         await CoreJobsTests.CreateHouseholdAsync("Grace", "Hopper");
         await SaveVisitAsync(ada, DateTime.Today);
-        var households = new HouseholdsViewModel(_app);
+        var households = new HouseholdsViewModel(AppModel);
         households.Activator.Activate();
 
         await WaitFor<string>(() => households.FilteredHouseholds.Count == 2 ? "" : null);
@@ -171,9 +134,9 @@ public sealed class FrontDeskTests : TestDatabase
     {
         var existing = await CoreJobsTests.CreateHouseholdAsync();
         Overlay();
-        _app.NavigateToCheckIn("Entry");
-        _app.NavigateToHouseholdsCommand.Execute().Subscribe();
-        var households = await WaitFor<HouseholdsViewModel>(() => _app.ActiveTab);
+        AppModel.NavigateToCheckIn("Entry");
+        AppModel.NavigateToHouseholdsCommand.Execute().Subscribe();
+        var households = await WaitFor<HouseholdsViewModel>(() => AppModel.ActiveTab);
         await WaitFor<HouseholdRow>(() => households.FilteredHouseholds.FirstOrDefault());
 
         households.NewHouseholdCommand.Execute().Subscribe();
@@ -218,7 +181,7 @@ public sealed class FrontDeskTests : TestDatabase
         var checkIn = await Modal<CheckInModalViewModel>();
         await WaitFor<ServiceEventEditorState>(() => checkIn.EditorState);
         Assert.Equal("H00002", checkIn.HouseholdCode);
-        Assert.IsType<CheckInViewModel>(_app.ActiveTab);
+        Assert.IsType<CheckInViewModel>(AppModel.ActiveTab);
     }
 
     [AvaloniaFact]
@@ -244,7 +207,7 @@ public sealed class FrontDeskTests : TestDatabase
         profile.SaveCommand.Execute().Subscribe();
         await WaitFor<string>(() => Load(household.Id).Phone == "5095550199" ? "" : null);
 
-        var households = new HouseholdsViewModel(_app);
+        var households = new HouseholdsViewModel(AppModel);
         households.Activator.Activate();
         await WaitFor<HouseholdRow>(() => households.FilteredHouseholds.FirstOrDefault());
         households.SelectHousehold(household.Id);
@@ -260,7 +223,7 @@ public sealed class FrontDeskTests : TestDatabase
         await WaitFor<string>(() => Overlay().Children.Any(c => c.DataContext == profile) ? null : "");
         Assert.Null(Load(household.Id).Unit);
 
-        var history = new ServiceHistoryViewModel(_app);
+        var history = new ServiceHistoryViewModel(AppModel);
         history.Activator.Activate();
         var visit = await WaitFor<ServiceEventRow>(() => history.Events.FirstOrDefault());
         history.SelectEvent(visit.ServiceEventId);
@@ -273,7 +236,7 @@ public sealed class FrontDeskTests : TestDatabase
     {
         var household = await CoreJobsTests.CreateHouseholdAsync();
         Overlay();
-        _app.OpenProfileCommand.Execute(household.Id).Subscribe();
+        AppModel.OpenProfileCommand.Execute(household.Id).Subscribe();
         var profile = await ProfileAsync();
 
         profile.AddMemberCommand.Execute().Subscribe();
@@ -310,7 +273,7 @@ public sealed class FrontDeskTests : TestDatabase
     {
         var household = await CoreJobsTests.CreateHouseholdAsync();
         Overlay();
-        _app.OpenProfileCommand.Execute(household.Id).Subscribe();
+        AppModel.OpenProfileCommand.Execute(household.Id).Subscribe();
         var profile = await ProfileAsync();
         profile.SwitchTabCommand.Execute("Notes").Subscribe();
         var notes = profile.NotesTab;
@@ -394,7 +357,7 @@ public sealed class FrontDeskTests : TestDatabase
             "7 Pine Rd", "", "Spokane", "WA", "99201", "", "",
             [new() { FirstName = "Grace", LastName = "Hopper", Birthday = new DateTime(1976, 12, 9), IsPrimary = true }]));
         Overlay();
-        _app.OpenProfileCommand.Execute(grace.Id).Subscribe();
+        AppModel.OpenProfileCommand.Execute(grace.Id).Subscribe();
         var profile = await ProfileAsync();
 
         profile.AddMemberCommand.Execute().Subscribe();

@@ -1,6 +1,5 @@
 using System.Reactive.Linq;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -8,7 +7,6 @@ using PantryDesk.Tests.Core;
 using PantryDeskApp.ViewModels;
 using PantryDeskApp.ViewModels.Admin;
 using PantryDeskApp.ViewModels.Reports;
-using PantryDeskApp.Views;
 using PantryDeskApp.Views.Admin;
 using PantryDeskApp.Views.Reports;
 using PantryDeskCore.Data;
@@ -25,13 +23,11 @@ namespace PantryDesk.Tests.App;
 /// here an xdg-open first on PATH copies the file it is given into <see cref="OpenedDir"/>.
 /// </summary>
 [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
-public sealed class ReportsTests : TestDatabase
+public sealed class ReportsTests : ShellTestBase
 {
     private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
-    private AppViewModel _app;
-    private MainWindow? _window;
 
-    public ReportsTests()
+    public ReportsTests() : base("Admin")
     {
         var bin = Directory.CreateDirectory(Path.Combine(DataDir, "bin")).FullName;
         Directory.CreateDirectory(OpenedDir);
@@ -42,35 +38,15 @@ public sealed class ReportsTests : TestDatabase
 
         using (var connection = DatabaseManager.GetConnection())
             ConfigRepository.SetValue(connection, "food_bank_name", "Hillside Pantry");
-        SessionManager.Login("Admin");
-        _app = new AppViewModel();
     }
 
     private string OpenedDir => Path.Combine(DataDir, "opened");
 
     public override void Dispose()
     {
-        _app.StopCloudBackupInterval();
-        _window?.Close();
-        SessionManager.Logout();
         Environment.SetEnvironmentVariable("PATH", _path);
         base.Dispose();
     }
-
-    private OverlayLayer Overlay()
-    {
-        if (_window is null)
-        {
-            _window = new MainWindow { DataContext = _app };
-            _window.Show();
-            Dispatcher.UIThread.RunJobs();
-        }
-        return OverlayLayer.GetOverlayLayer(_window)!;
-    }
-
-    private Task<T> Modal<T>(T? previous = null) where T : class =>
-        WaitFor<T>(() => Overlay().Children.Select(c => c.DataContext).OfType<T>()
-            .FirstOrDefault(m => !ReferenceEquals(m, previous)));
 
     /// <summary>The text of the PDF the opener was handed whose name starts with <paramref name="prefix"/>.</summary>
     private async Task<(int Pages, string Text)> OpenedPdf(string prefix)
@@ -111,7 +87,7 @@ public sealed class ReportsTests : TestDatabase
         await Visit(ada, latest);
         await Visit(grace, latest);
 
-        var stats = new ReportsViewModel(_app.ModalService).PantryDayStatistics;
+        var stats = new ReportsViewModel(AppModel.ModalService).PantryDayStatistics;
         stats.Activator.Activate();
         Assert.Equal(DateOnly.FromDateTime(latest), stats.SelectedPantryDay!.Date);
         Assert.Equal((2, 4, 1, 1), (stats.UniqueHouseholdsServed, stats.TotalPeople, stats.ReturningHouseholds, stats.NewHouseholds));
@@ -132,7 +108,7 @@ public sealed class ReportsTests : TestDatabase
         await Visit(ada, month.AddDays(9));
         await Visit(grace, month.AddDays(9));
 
-        var monthly = new ReportsViewModel(_app.ModalService).MonthlyStatistics;
+        var monthly = new ReportsViewModel(AppModel.ModalService).MonthlyStatistics;
         monthly.SelectedYear = month.Year;
         monthly.SelectedMonth = month.Month;
         monthly.Activator.Activate();
@@ -154,7 +130,7 @@ public sealed class ReportsTests : TestDatabase
     [AvaloniaFact]
     public async Task DeckTotalsEnteredByHandAreKeptAndCountedInTheMonthAndYear()
     {
-        var reports = new ReportsViewModel(_app.ModalService);
+        var reports = new ReportsViewModel(AppModel.ModalService);
         var monthly = reports.MonthlyStatistics;
         monthly.Activator.Activate();
         Overlay();
@@ -187,7 +163,7 @@ public sealed class ReportsTests : TestDatabase
         await Visit(ada, DateTime.Today);
         await Visit(grace, DateTime.Today);
 
-        var yearly = new ReportsViewModel(_app.ModalService).YearlyStatistics;
+        var yearly = new ReportsViewModel(AppModel.ModalService).YearlyStatistics;
         yearly.Activator.Activate();
         Assert.Equal((2, 4, 2), (yearly.UniqueHouseholdsServed, yearly.TotalPeople, yearly.CompletedServices));
 
@@ -210,7 +186,7 @@ public sealed class ReportsTests : TestDatabase
     public async Task PrintFormsExportTheRegistrationFormAndPrintTheDeckSignInSheet()
     {
         Overlay();
-        _app.PrintFormsCommand.Execute().Subscribe();
+        AppModel.PrintFormsCommand.Execute().Subscribe();
         var forms = await Modal<PrintFormsViewModel>();
 
         var saved = Path.Combine(DataDir, forms.BuildSuggestedFileName());
@@ -230,9 +206,9 @@ public sealed class ReportsTests : TestDatabase
     public async Task HouseholdIdCardsPrintOneToEightAreRecordedAndHistoryLinesAreDeletedAndCleared()
     {
         var ada = await CoreJobsTests.CreateHouseholdAsync();
-        await _app.Shell.InitialiseAsync("Admin", null);
+        await AppModel.Shell.InitialiseAsync("Admin", null);
         Overlay();
-        _app.OpenProfileCommand.Execute(ada.Id).Subscribe();
+        AppModel.OpenProfileCommand.Execute(ada.Id).Subscribe();
         var profile = await Modal<HouseholdProfileViewModel>();
         await WaitFor<string>(() => profile.IsLoading ? null : "");
         profile.SwitchTabCommand.Execute("IdCards").Subscribe();
@@ -269,7 +245,7 @@ public sealed class ReportsTests : TestDatabase
     public async Task AdminBulkCardsCoverTheRangeWithTheSavedReturnAddressAndHistoryIsDeletedAndReset()
     {
         Overlay();
-        var admin = new AdminViewModel(_app);
+        var admin = new AdminViewModel(AppModel);
         var cards = admin.PrintIdCards;
         cards.Activator.Activate();
         Assert.Equal(1, cards.StartingCode);
@@ -314,12 +290,12 @@ public sealed class ReportsTests : TestDatabase
     {
         SessionManager.Logout();
         SessionManager.Login("Entry");
-        _app.StopCloudBackupInterval();
-        _app = new AppViewModel();
-        await _app.Shell.InitialiseAsync("Entry", null);
+        AppModel.StopCloudBackupInterval();
+        AppModel = new AppViewModel();
+        await AppModel.Shell.InitialiseAsync("Entry", null);
         var ada = await CoreJobsTests.CreateHouseholdAsync();
         Overlay();
-        _app.OpenProfileCommand.Execute(ada.Id).Subscribe();
+        AppModel.OpenProfileCommand.Execute(ada.Id).Subscribe();
         var profile = await Modal<HouseholdProfileViewModel>();
         await WaitFor<string>(() => profile.IsLoading ? null : "");
 
@@ -334,7 +310,7 @@ public sealed class ReportsTests : TestDatabase
     [AvaloniaFact]
     public async Task CancellingTheSavePickerWritesNoReport()
     {
-        var monthly = new ReportsViewModel(_app.ModalService).MonthlyStatistics;
+        var monthly = new ReportsViewModel(AppModel.ModalService).MonthlyStatistics;
         monthly.SaveMonthlyPdfPicker.RegisterHandler(c => c.SetOutput(null!));
         await monthly.ExportPdfCommand.Execute();
         Assert.Empty(Directory.GetFiles(DataDir, "*.pdf", SearchOption.AllDirectories));
