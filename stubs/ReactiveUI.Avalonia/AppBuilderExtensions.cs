@@ -22,24 +22,22 @@ public static class AppBuilderExtensions
     {
         return builder.AfterPlatformServicesSetup(_ =>
         {
-            RxApp.MainThreadScheduler = AvaloniaScheduler.Instance;
+            RxApp.MainThreadScheduler = new AvaloniaScheduler(Dispatcher.UIThread);
             Locator.CurrentMutable.RegisterConstant(new AvaloniaActivationForViewFetcher(), typeof(IActivationForViewFetcher));
         });
     }
 }
 
 /// <summary>
-/// Runs scheduled work on the Avalonia UI thread.
+/// Runs scheduled work on the UI thread of the app that installed it, whichever thread schedules it.
 /// </summary>
 public sealed class AvaloniaScheduler : LocalScheduler
 {
-    /// <summary>
-    /// The one instance.
-    /// </summary>
-    public static AvaloniaScheduler Instance { get; } = new();
+    private readonly Dispatcher _dispatcher;
 
-    private AvaloniaScheduler()
+    public AvaloniaScheduler(Dispatcher dispatcher)
     {
+        _dispatcher = dispatcher;
     }
 
     public override IDisposable Schedule<TState>(TState state, TimeSpan dueTime, Func<IScheduler, TState, IDisposable> action)
@@ -49,7 +47,7 @@ public sealed class AvaloniaScheduler : LocalScheduler
 
         if (dueTime <= TimeSpan.Zero)
         {
-            Dispatcher.UIThread.Post(() =>
+            _dispatcher.Post(() =>
             {
                 if (!cancelled.IsDisposed)
                 {
@@ -59,14 +57,15 @@ public sealed class AvaloniaScheduler : LocalScheduler
             return new CompositeDisposable(cancelled, result);
         }
 
-        var timer = DispatcherTimer.RunOnce(() =>
+        var timer = new DispatcherTimer(dueTime, DispatcherPriority.Default, _dispatcher, (sender, _) =>
         {
+            ((DispatcherTimer)sender!).Stop();
             if (!cancelled.IsDisposed)
             {
                 result.Disposable = action(this, state);
             }
-        }, dueTime);
-        return new CompositeDisposable(cancelled, Disposable.Create(timer.Dispose), result);
+        });
+        return new CompositeDisposable(cancelled, Disposable.Create(timer.Stop), result);
     }
 }
 

@@ -11,6 +11,9 @@ namespace PantryDeskApp.ViewModels;
 
 public sealed class AppShellViewModel : ReactiveObject
 {
+    // Login starts the status refresh without awaiting it; its result goes to the UI thread of the
+    // app that made this shell, even when the refresh ends after that app has gone.
+    private readonly Dispatcher _dispatcher = Dispatcher.UIThread;
     private string _role = string.Empty;
     private DateTimeOffset? _lastCloudBackupTime;
     private DateTime? _lastLocalBackupTime;
@@ -195,7 +198,7 @@ public sealed class AppShellViewModel : ReactiveObject
     {
         // Role is bound in the view, so it is set on the UI thread; a null role becomes empty, so
         // IsAdmin is false.
-        await Dispatcher.UIThread.InvokeAsync(() =>
+        await _dispatcher.InvokeAsync(() =>
         {
             Role = role ?? string.Empty;
         });
@@ -241,7 +244,7 @@ public sealed class AppShellViewModel : ReactiveObject
 
         // All three properties are applied in one dispatcher call, so the status bar never mixes
         // old and new values.
-        await Dispatcher.UIThread.InvokeAsync(() =>
+        await _dispatcher.InvokeAsync(() =>
         {
             IsCloudDirty = dirty;
             LastCloudBackupTime = lastCloud;

@@ -28,8 +28,10 @@ internal sealed class AutocompleteBlurHideScheduler
 
     private async Task RunAsync(int generation, Action hide)
     {
+        // The hide goes to the UI thread that scheduled it, even when that window has gone by then.
+        var dispatcher = Dispatcher.UIThread;
         await Task.Delay(HideDelayMs).ConfigureAwait(false);
-        await Dispatcher.UIThread.InvokeAsync(() =>
+        await dispatcher.InvokeAsync(() =>
         {
             // A newer schedule or a cancel since this one started makes the generations differ, so
             // the hide is skipped.

@@ -313,10 +313,12 @@ public sealed class StreetAddressAutocompleteViewModel : ReactiveObject
 
     private async Task ReleaseSuppressFetchAsync(int token)
     {
-        // 350 ms is longer than the 300 ms throttle, so the throttled emission of text set by code
-        // arrives while suppression is still on.
+        // The release goes to the UI thread that began the suppression, even when that window has
+        // gone by then. 350 ms is longer than the 300 ms throttle, so the throttled emission of
+        // text set by code arrives while suppression is still on.
+        var dispatcher = Dispatcher.UIThread;
         await Task.Delay(350).ConfigureAwait(false);
-        await Dispatcher.UIThread.InvokeAsync(() =>
+        await dispatcher.InvokeAsync(() =>
         {
             if (token != _suppressFetchReleaseToken)
             {

@@ -72,14 +72,14 @@ public sealed class AdminTests : TestDatabase
     public void PantryDetailsAndReportingYearStartAreSaved()
     {
         var settings = _admin.PantrySettings;
-        settings.Activator.Activate();
+        Activate(settings);
 
         settings.FoodPantryName = "Riverside Food Pantry";
         settings.StreetAddress = "808 W Main Ave, Spokane, WA 99201";
-        settings.SavePantryInfoCommand.Execute().Subscribe();
+        Run(settings.SavePantryInfoCommand);
         settings.ResetMonth = 7;
         settings.ResetDay = 15;
-        settings.SaveReportingPeriodStartCommand.Execute().Subscribe();
+        Run(settings.SaveReportingPeriodStartCommand);
 
         Assert.True(settings.PantryInfoStatusIsSuccess);
         Assert.True(settings.ReportingPeriodStartStatusIsSuccess);
@@ -94,21 +94,21 @@ public sealed class AdminTests : TestDatabase
     public void SchedulesAddedEditedAndRemovedDecideThePantryDays()
     {
         var settings = _admin.PantrySettings;
-        settings.Activator.Activate();
+        Activate(settings);
         var today = DateTime.Today;
         int[] years = today.Month >= 10 ? [today.Year, today.Year + 1] : [today.Year];
 
         // Add: first Saturday of every month.
-        settings.AddScheduleCommand.Execute().Subscribe();
+        Run(settings.AddScheduleCommand);
         settings.EditorName = "Saturday Market";
         settings.EditorDayOfWeek = DayOfWeek.Saturday;
         settings.EditorTimeSlot = "9-11AM";
-        settings.ToggleEditorOccurrenceCommand.Execute(1).Subscribe();
+        Run(settings.ToggleEditorOccurrenceCommand, 1);
         for (var month = 1; month <= 12; month++)
         {
-            settings.ToggleEditorMonthCommand.Execute(month).Subscribe();
+            Run(settings.ToggleEditorMonthCommand, month);
         }
-        settings.SaveScheduleCommand.Execute().Subscribe();
+        Run(settings.SaveScheduleCommand);
 
         Assert.Equal("Schedule added.", settings.ScheduleStatusMessage);
         var schedule = Assert.Single(settings.Schedules, s => s.Name == "Saturday Market");
@@ -117,10 +117,10 @@ public sealed class AdminTests : TestDatabase
 
         // Edit: the 3rd Saturday instead of the 1st; future days follow, past ones stay.
         settings.SelectSchedule(schedule.Id);
-        settings.EditScheduleCommand.Execute().Subscribe();
-        settings.ToggleEditorOccurrenceCommand.Execute(1).Subscribe();
-        settings.ToggleEditorOccurrenceCommand.Execute(3).Subscribe();
-        settings.SaveScheduleCommand.Execute().Subscribe();
+        Run(settings.EditScheduleCommand);
+        Run(settings.ToggleEditorOccurrenceCommand, 1);
+        Run(settings.ToggleEditorOccurrenceCommand, 3);
+        Run(settings.SaveScheduleCommand);
 
         Assert.Equal("Schedule updated.", settings.ScheduleStatusMessage);
         var thirdSaturdays = years.SelectMany(y => Enumerable.Range(1, 12).Select(m => NthSaturday(y, m, 3)));
@@ -129,9 +129,9 @@ public sealed class AdminTests : TestDatabase
             PantryDaysOn(DayOfWeek.Saturday, years).Where(d => d > today));
 
         // Remove, with confirmation: no future Saturdays are left.
-        settings.RemoveScheduleCommand.Execute().Subscribe();
+        Run(settings.RemoveScheduleCommand);
         Assert.True(settings.IsRemoveConfirmVisible);
-        settings.ConfirmRemoveCommand.Execute().Subscribe();
+        Run(settings.ConfirmRemoveCommand);
 
         Assert.Equal("Schedule removed.", settings.ScheduleStatusMessage);
         Assert.DoesNotContain(settings.Schedules, s => s.Name == "Saturday Market");
@@ -142,13 +142,13 @@ public sealed class AdminTests : TestDatabase
     public void AScheduleWithoutActiveMonthsIsNotSaved()
     {
         var settings = _admin.PantrySettings;
-        settings.Activator.Activate();
+        Activate(settings);
 
-        settings.AddScheduleCommand.Execute().Subscribe();
+        Run(settings.AddScheduleCommand);
         settings.EditorName = "Saturday Market";
         settings.EditorTimeSlot = "9-11AM";
-        settings.ToggleEditorOccurrenceCommand.Execute(1).Subscribe();
-        settings.SaveScheduleCommand.Execute().Subscribe();
+        Run(settings.ToggleEditorOccurrenceCommand, 1);
+        Run(settings.SaveScheduleCommand);
 
         Assert.Equal("Select at least one active month.", settings.ScheduleStatusMessage);
         Assert.DoesNotContain(settings.Schedules, s => s.Name == "Saturday Market");
@@ -158,7 +158,7 @@ public sealed class AdminTests : TestDatabase
     public async Task AdminPasswordChangeChecksTheCurrentPasswordAndBecomesTheBackupPassphrase()
     {
         var security = _admin.Security;
-        security.Activator.Activate();
+        Activate(security);
         ICommand change = security.ChangePasswordCommand;
 
         security.SelectedRole = "Admin";
@@ -213,8 +213,10 @@ public sealed class AdminTests : TestDatabase
             .Select(line => line.Replace("export ", string.Empty))
             .First(line => line.StartsWith(SentryMonitoring.DsnEnvironmentVariable + "="))
             .Split('=', 2)[1];
+        // A project of its own, so this event is told apart from those of another test run beside it.
+        var project = Random.Shared.Next(1000, int.MaxValue);
+        dsn = dsn[..(dsn.LastIndexOf('/') + 1)] + project;
         var previousDsn = Environment.GetEnvironmentVariable(SentryMonitoring.DsnEnvironmentVariable);
-        var startedUtc = DateTime.UtcNow.AddSeconds(-1);
         Environment.SetEnvironmentVariable(SentryMonitoring.DsnEnvironmentVariable, dsn);
         try
         {
@@ -229,8 +231,7 @@ public sealed class AdminTests : TestDatabase
             Environment.SetEnvironmentVariable(SentryMonitoring.DsnEnvironmentVariable, previousDsn);
         }
 
-        var sent = Directory.GetFiles(Path.Combine(stubState, "sentry-events"))
-            .Where(f => File.GetLastWriteTimeUtc(f) >= startedUtc)
+        var sent = Directory.GetFiles(Path.Combine(stubState, "sentry-events"), $"*-p{project}-*")
             .Select(File.ReadAllText)
             .Single(text => text.Contains("PII scrub test"));
         Assert.Contains("address=[address] phone=[phone] email=[email]", sent);

@@ -41,9 +41,9 @@ public sealed class DemoAndUpdatesTests : TestDatabase
         var app = new AppViewModel();
         _window = new MainWindow { DataContext = app };
         _window.Show();
-        _ = new ApplicationStartup(app.BackupPassphraseService, app.BackupPassphraseStore).RunAsync(new AvaloniaStartupCallbacks(app));
+        Run(new ApplicationStartup(app.BackupPassphraseService, app.BackupPassphraseStore).RunAsync(new AvaloniaStartupCallbacks(app)));
         var entry = await WaitFor<LoginViewModel>(() => app.CurrentViewModel);
-        entry.TryDemoModeCommand.Execute().Subscribe();
+        Run(entry.TryDemoModeCommand);
         await WaitFor<CheckInViewModel>(() => app.ActiveTab);
         return app;
     }
@@ -65,14 +65,14 @@ public sealed class DemoAndUpdatesTests : TestDatabase
         Assert.False(MachineLocalState.Load().AutomaticCloudBackupEnabled);
         Assert.False(MachineLocalState.IsIdleTimeoutActive());
 
-        app.LogOutCommand.Execute().Subscribe();
+        Run(app.LogOutCommand);
         var entry = await WaitFor<LoginViewModel>(() => app.CurrentViewModel);
         Assert.False(AppConfig.IsDemoMode);
         Assert.False(SessionManager.IsLoggedIn);
         Assert.False(entry.HasLiveDatabase);
 
         // This computer still has no database of its own, so Get Started leads on to the wizard.
-        entry.GetStartedCommand.Execute().Subscribe();
+        Run(entry.GetStartedCommand);
         await WaitFor<GetStartedWizardViewModel>(() => app.CurrentViewModel);
     }
 
@@ -86,7 +86,7 @@ public sealed class DemoAndUpdatesTests : TestDatabase
         var prompt = await WaitFor<WhatsNewPromptModalViewModel>(() => Find<WhatsNewPromptModal>()?.DataContext);
         Assert.Null(Find<UpdateAvailableModal>());
 
-        prompt.ShowMeCommand.Execute().Subscribe();
+        Run(prompt.ShowMeCommand);
         var help = await WaitFor<HelpViewModel>(() => app.ActiveTab);
         Assert.True(help.IsWhatsNewActive);
         Assert.Equal(AppVersionProvider.Display, MachineLocalState.Load().LastSeenVersion);

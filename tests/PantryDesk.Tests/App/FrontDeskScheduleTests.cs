@@ -36,14 +36,14 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
     /// <summary>Add Appointment → member picked → Add, for the given day (tomorrow when null).</summary>
     private async Task<AddAppointmentModalViewModel> BookAsync(AppointmentsViewModel appointments, Household household, DateTime? day = null)
     {
-        appointments.AddAppointmentCommand.Execute().Subscribe();
+        Run(appointments.AddAppointmentCommand);
         var modal = await Modal<AddAppointmentModalViewModel>();
         await modal.OnMemberResolvedAsync(await FindAsync(household.HouseholdCode!));
         if (day is not null)
         {
             modal.EventDateLocal = day;
         }
-        modal.SaveCommand.Execute().Subscribe();
+        Run(modal.SaveCommand);
         return modal;
     }
 
@@ -58,7 +58,7 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
         try
         {
             var profile = HouseholdProfileViewModel.ForNew(AppModel);
-            profile.Activator.Activate();
+            Activate(profile);
 
             profile.StreetField.Text = "1203 N Gr";
             var suggestion = await WaitFor<string>(() => profile.StreetField.Suggestions.FirstOrDefault());
@@ -72,7 +72,7 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
             Assert.Equal("Vader", await WaitFor<string>(() => profile.CityZip.CitySuggestions.FirstOrDefault()));
             profile.CityZip.CityText = "Winlok";
             Assert.Equal("Winlock", await WaitFor<string>(() => profile.CityZip.TypoSuggestion));
-            profile.CityZip.AcceptTypoCommand.Execute().Subscribe();
+            Run(profile.CityZip.AcceptTypoCommand);
             Assert.Equal(("Winlock", "98596"), (profile.CityZip.CityText, profile.CityZip.ZipText));
         }
         finally
@@ -87,7 +87,7 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
         var household = await CoreJobsTests.CreateHouseholdAsync();
         Overlay();
         var appointments = new AppointmentsViewModel(AppModel);
-        appointments.Activator.Activate();
+        Activate(appointments);
 
         var first = await BookAsync(appointments, household);
         Assert.Equal(DateTime.Today.AddDays(1), first.EventDateLocal);
@@ -100,24 +100,24 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
         Assert.All(EventsOf(household), e => Assert.Equal(("Appointment", "Scheduled"), (e.EventType, e.EventStatus)));
 
         appointments.SelectAppointment(ids[0]);
-        appointments.CompleteCommand.Execute().Subscribe();
+        Run(appointments.CompleteCommand);
         var complete = await Modal<CompleteAppointmentModalViewModel>();
         await WaitFor<ServiceEventEditorState>(() => complete.EditorState);
-        complete.SaveCommand.Execute().Subscribe();
+        Run(complete.SaveCommand);
         await WaitFor<string>(() => appointments.FutureAppointments.Count == 2 ? "" : null);
 
         appointments.SelectAppointment(ids[1]);
-        appointments.CancelCommand.Execute().Subscribe();
+        Run(appointments.CancelCommand);
         var cancel = await Modal<CancelAppointmentModalViewModel>();
         await WaitFor<ServiceEventEditorState>(() => cancel.EditorState);
-        cancel.MarkCancelledCommand.Execute().Subscribe();
+        Run(cancel.MarkCancelledCommand);
         await WaitFor<string>(() => appointments.FutureAppointments.Count == 1 ? "" : null);
 
         appointments.SelectAppointment(ids[2]);
-        appointments.CancelCommand.Execute().Subscribe();
+        Run(appointments.CancelCommand);
         cancel = await Modal<CancelAppointmentModalViewModel>();
         await WaitFor<ServiceEventEditorState>(() => cancel.EditorState);
-        cancel.MarkNoShowCommand.Execute().Subscribe();
+        Run(cancel.MarkNoShowCommand);
         await WaitFor<string>(() => appointments.FutureAppointments.Count == 0 ? "" : null);
 
         var saved = EventsOf(household).ToDictionary(e => e.Id);
@@ -135,7 +135,7 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
         await editor.SaveAsync(visit with { EventStatus = "Completed", VisitType = "Shop" }, null);
         Overlay();
         var appointments = new AppointmentsViewModel(AppModel);
-        appointments.Activator.Activate();
+        Activate(appointments);
 
         var booking = await BookAsync(appointments, household);
         Assert.False(booking.IsEligible);
@@ -158,21 +158,21 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
         var household = await CoreJobsTests.CreateHouseholdAsync();
         Overlay();
         var history = new ServiceHistoryViewModel(AppModel);
-        history.Activator.Activate();
+        Activate(history);
 
         foreach (var status in new[] { "Completed", "Cancelled" })
         {
-            history.CreateEventCommand.Execute().Subscribe();
+            Run(history.CreateEventCommand);
             var create = await Modal<ServiceEventEditorModalViewModel>();
             await create.OnMemberResolvedAsync(await FindAsync(household.HouseholdCode!));
             create.SelectedVisitType = "Shop";
             create.SelectedStatus = status;
-            create.SaveCommand.Execute().Subscribe();
+            Run(create.SaveCommand);
             await WaitFor<ServiceEventRow>(() => history.Events.FirstOrDefault(r => r.Status == status));
         }
         Assert.Equal((1, 2, 1), (history.SummaryUniqueHouseholds, history.SummaryTotalPeople, history.SummaryCompletedServices));
 
-        history.SortCommand.Execute("Status").Subscribe();
+        Run(history.SortCommand, "Status");
         Assert.Equal(["Cancelled", "Completed"], history.Events.Select(r => r.Status));
         history.SelectedStatus = "Completed";
         var completed = await WaitFor<ServiceEventRow>(() => history.Events.Count == 1 ? history.Events[0] : null);
@@ -184,11 +184,11 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
         await WaitFor<ServiceEventRow>(() => history.Events.FirstOrDefault());
 
         history.SelectEvent(completed.ServiceEventId);
-        history.EditEventCommand.Execute().Subscribe();
+        Run(history.EditEventCommand);
         var edit = await Modal<ServiceEventEditorModalViewModel>();
         edit.SelectedVisitType = "TEFAP Only";
         edit.Notes = "Edited at the desk";
-        edit.SaveCommand.Execute().Subscribe();
+        Run(edit.SaveCommand);
         await WaitFor<ServiceEventRow>(() => history.Events.FirstOrDefault(r => r.VisitType == "TEFAP Only"));
         var saved = EventsOf(household).Single(e => e.Id == completed.ServiceEventId);
         Assert.Equal(("TEFAP Only", "Edited at the desk"), (saved.VisitType, saved.Notes));
@@ -207,7 +207,7 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
         {
             var before = deck.LastResult;
             deck.BarcodeInput = code;
-            deck.ProcessScanCommand.Execute().Subscribe();
+            Run(deck.ProcessScanCommand);
             await WaitFor<DeckScanResult>(() => deck.LastResult != before ? deck.LastResult : null);
             return deck.ScanFeedback;
         }
@@ -220,7 +220,7 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
         Assert.Equal(("SelfServe", "Completed", "Deck Only"), (visit.EventType, visit.EventStatus, visit.VisitType));
         Assert.Equal(3, deck.RecentScans.Count);
 
-        deck.LogOutCommand.Execute().Subscribe();
+        Run(deck.LogOutCommand);
         await WaitFor<LoginViewModel>(() => AppModel.CurrentViewModel);
         Assert.False(SessionManager.IsLoggedIn);
     }

@@ -58,7 +58,7 @@ public sealed class FrontDeskTests : ShellTestBase
     private CheckInViewModel CheckIn()
     {
         var checkIn = new CheckInViewModel(AppModel, "Entry");
-        checkIn.Activator.Activate();
+        Activate(checkIn);
         return checkIn;
     }
 
@@ -83,24 +83,24 @@ public sealed class FrontDeskTests : ShellTestBase
         var row = await WaitFor<MemberSearchGridRow>(() => checkIn.SearchResults.Count == 1 ? checkIn.SelectedMember : null);
         Assert.Equal(byron.Id, row.Source.Member.Id);
 
-        checkIn.CreateEventCommand.Execute().Subscribe();
+        Run(checkIn.CreateEventCommand);
         var alert = await Modal<CheckInAlertViewModel>();
         Assert.Equal("Bring photo ID", Assert.Single(alert.AlertNotes).Content);
         Assert.DoesNotContain(Overlay().Children, c => c.DataContext is CheckInModalViewModel);
-        alert.DismissCommand.Execute().Subscribe();
+        Run(alert.DismissCommand);
 
         var modal = await Modal<CheckInModalViewModel>();
         await WaitFor<ServiceEventEditorState>(() => modal.EditorState);
         Assert.True(modal.IsEligible);
         modal.SelectedVisitType = "TEFAP Only";
-        modal.SaveCommand.Execute().Subscribe();
+        Run(modal.SaveCommand);
         var visit = await WaitFor<ServiceEvent>(() => EventsOf(household.Id).SingleOrDefault());
         Assert.Equal(("Completed", "TEFAP Only", DateTime.Today, byron.Id),
             (visit.EventStatus, visit.VisitType, visit.EventDate.Date, visit.ScheduledForMemberId));
         await WaitFor<string>(() => checkIn.SearchQuery == "" ? "" : null);
 
         var panel = checkIn.RightPanelViewModel;
-        checkIn.ToggleRightPanelCommand.Execute().Subscribe();
+        Run(checkIn.ToggleRightPanelCommand);
         Assert.NotSame(panel, checkIn.RightPanelViewModel);
         Assert.Contains(checkIn.RightPanelViewModel, new ViewModelBase[] { checkIn.Appointments, checkIn.PantryDayStats });
     }
@@ -112,16 +112,16 @@ public sealed class FrontDeskTests : ShellTestBase
         await CoreJobsTests.CreateHouseholdAsync("Grace", "Hopper");
         await SaveVisitAsync(ada, DateTime.Today);
         var households = new HouseholdsViewModel(AppModel);
-        households.Activator.Activate();
+        Activate(households);
 
         await WaitFor<string>(() => households.FilteredHouseholds.Count == 2 ? "" : null);
         Assert.Equal((2, 4, 1, 1), (households.TotalActiveHouseholds, households.TotalActiveMembers,
             households.ActiveThisMonth, households.NewThisMonth));
         Assert.Equal(["Ada Lovelace", "Grace Hopper"], households.FilteredHouseholds.Select(r => r.PrimaryName));
 
-        households.SortCommand.Execute("PrimaryName").Subscribe();
+        Run(households.SortCommand, "PrimaryName");
         Assert.Equal(["Grace Hopper", "Ada Lovelace"], households.FilteredHouseholds.Select(r => r.PrimaryName));
-        households.SortCommand.Execute("IsEligible").Subscribe();
+        Run(households.SortCommand, "IsEligible");
         Assert.Equal([false, true], households.FilteredHouseholds.Select(r => r.IsEligible));
 
         households.SearchQuery = "hopper";
@@ -135,37 +135,37 @@ public sealed class FrontDeskTests : ShellTestBase
         var existing = await CoreJobsTests.CreateHouseholdAsync();
         Overlay();
         AppModel.NavigateToCheckIn("Entry");
-        AppModel.NavigateToHouseholdsCommand.Execute().Subscribe();
+        Run(AppModel.NavigateToHouseholdsCommand);
         var households = await WaitFor<HouseholdsViewModel>(() => AppModel.ActiveTab);
         await WaitFor<HouseholdRow>(() => households.FilteredHouseholds.FirstOrDefault());
 
-        households.NewHouseholdCommand.Execute().Subscribe();
+        Run(households.NewHouseholdCommand);
         var profile = await ProfileAsync();
         Assert.Equal("H00002", profile.HouseholdCode);
-        profile.SaveCommand.Execute().Subscribe();
+        Run(profile.SaveCommand);
         await WaitFor<string>(() => profile.SaveErrorMessage == "At least one household member is required." ? "" : null);
 
-        profile.AddMemberCommand.Execute().Subscribe();
+        Run(profile.AddMemberCommand);
         var editor = await Modal<HouseholdMemberEditorViewModel>();
         editor.FirstNameField.Text = "Hedy";
         editor.LastNameField.Text = "Lamarr";
         editor.BirthdayLocal = new DateTime(1990, 11, 9);
         editor.OmbRaceOptions.Single(o => o.Label == "White").IsChecked = true;
-        editor.SaveCommand.Execute().Subscribe();
+        Run(editor.SaveCommand);
         await WaitFor<HouseholdMember>(() => profile.Members.FirstOrDefault());
-        profile.SaveCommand.Execute().Subscribe();
+        Run(profile.SaveCommand);
         await WaitFor<string>(() => profile.SaveErrorMessage == "Street address is required." ? "" : null);
 
         profile.Address = "12  main st";
         profile.CityZip.CityText = "spokane";
         profile.CityZip.ZipText = "99201";
-        profile.SaveCommand.Execute().Subscribe();
+        Run(profile.SaveCommand);
         var duplicate = await Modal<AddressDuplicateViewModel>();
         Assert.Equal(existing.HouseholdCode, duplicate.HouseholdCode);
-        duplicate.ContinueEditingCommand.Execute().Subscribe();
+        Run(duplicate.ContinueEditingCommand);
 
         profile.Address = "40 Elm St";
-        profile.SaveCommand.Execute().Subscribe();
+        Run(profile.SaveCommand);
         var prompt = await Modal<CreateEventPromptViewModel>();
         var created = Load(prompt.HouseholdId);
         var member = Assert.Single(created.Members);
@@ -177,11 +177,12 @@ public sealed class FrontDeskTests : ShellTestBase
         }
         await WaitFor<string>(() => households.FilteredHouseholds.Count == 2 ? "" : null);
 
-        prompt.YesCommand.Execute().Subscribe();
+        Run(prompt.YesCommand);
         var checkIn = await Modal<CheckInModalViewModel>();
         await WaitFor<ServiceEventEditorState>(() => checkIn.EditorState);
         Assert.Equal("H00002", checkIn.HouseholdCode);
         Assert.IsType<CheckInViewModel>(AppModel.ActiveTab);
+        Run(checkIn.CancelCommand);
     }
 
     [AvaloniaFact]
@@ -194,40 +195,40 @@ public sealed class FrontDeskTests : ShellTestBase
         var checkIn = CheckIn();
         checkIn.SearchQuery = "ada";
         await WaitFor<MemberSearchGridRow>(() => checkIn.SelectedMember);
-        checkIn.OpenProfileCommand.Execute().Subscribe();
+        Run(checkIn.OpenProfileCommand);
         var profile = await ProfileAsync();
         Assert.Equal(household.Id, profile.HouseholdId);
         foreach (var tab in new[] { "Notes", "ServiceHistory", "IdCards", "Profile" })
         {
-            profile.SwitchTabCommand.Execute(tab).Subscribe();
+            Run(profile.SwitchTabCommand, tab);
             Assert.Equal(tab, profile.ActiveTab);
         }
         Assert.Single(profile.FilteredServiceHistory);
         profile.Phone = "5095550199";
-        profile.SaveCommand.Execute().Subscribe();
+        Run(profile.SaveCommand);
         await WaitFor<string>(() => Load(household.Id).Phone == "5095550199" ? "" : null);
 
         var households = new HouseholdsViewModel(AppModel);
-        households.Activator.Activate();
+        Activate(households);
         await WaitFor<HouseholdRow>(() => households.FilteredHouseholds.FirstOrDefault());
         households.SelectHousehold(household.Id);
-        households.OpenProfileCommand.Execute().Subscribe();
+        Run(households.OpenProfileCommand);
         profile = await ProfileAsync(profile);
         profile.Unit = "Apt 2";
-        profile.CancelCommand.Execute().Subscribe();
+        Run(profile.CancelCommand);
         var ask = await Shown<UnsavedChangesModal>();
         Click(ask, "Keep Editing");
         Assert.Contains(Overlay().Children, c => c.DataContext == profile);
-        profile.CancelCommand.Execute().Subscribe();
+        Run(profile.CancelCommand);
         Click(await Shown(ask), "Discard Changes");
         await WaitFor<string>(() => Overlay().Children.Any(c => c.DataContext == profile) ? null : "");
         Assert.Null(Load(household.Id).Unit);
 
         var history = new ServiceHistoryViewModel(AppModel);
-        history.Activator.Activate();
+        Activate(history);
         var visit = await WaitFor<ServiceEventRow>(() => history.Events.FirstOrDefault());
         history.SelectEvent(visit.ServiceEventId);
-        history.OpenProfileCommand.Execute().Subscribe();
+        Run(history.OpenProfileCommand);
         Assert.Equal(household.Id, (await ProfileAsync(profile)).HouseholdId);
     }
 
@@ -236,33 +237,33 @@ public sealed class FrontDeskTests : ShellTestBase
     {
         var household = await CoreJobsTests.CreateHouseholdAsync();
         Overlay();
-        AppModel.OpenProfileCommand.Execute(household.Id).Subscribe();
+        Run(AppModel.OpenProfileCommand, household.Id);
         var profile = await ProfileAsync();
 
-        profile.AddMemberCommand.Execute().Subscribe();
+        Run(profile.AddMemberCommand);
         var editor = await Modal<HouseholdMemberEditorViewModel>();
         editor.FirstNameField.Text = "byr";
         Assert.Equal("Byron", await WaitFor<string>(() => editor.FirstNameField.Suggestions.FirstOrDefault()));
         editor.FirstNameField.Text = "Cara";
         Assert.Equal("Lovelace", editor.LastNameField.PlaceholderText);
-        editor.SaveCommand.Execute().Subscribe();
+        Run(editor.SaveCommand);
         var cara = await WaitFor<HouseholdMember>(() => profile.Members.FirstOrDefault(m => m.FirstName == "Cara"));
         Assert.Equal("Lovelace", cara.LastName);
 
         profile.SelectMember(cara);
-        profile.EditMemberCommand.Execute().Subscribe();
+        Run(profile.EditMemberCommand);
         editor = await Modal(editor);
         editor.SelectedVeteranStatus = "Veteran";
-        editor.SaveCommand.Execute().Subscribe();
+        Run(editor.SaveCommand);
         cara = await WaitFor<HouseholdMember>(() => profile.Members.FirstOrDefault(m => m.VeteranStatus == "Veteran"));
         profile.SelectMember(cara);
-        profile.SetPrimaryCommand.Execute().Subscribe();
+        Run(profile.SetPrimaryCommand);
         profile.SelectMember(profile.Members.Single(m => m.FirstName == "Byron"));
-        profile.RemoveMemberCommand.Execute().Subscribe();
+        Run(profile.RemoveMemberCommand);
         Assert.Equal("Cara Lovelace", profile.PrimaryMemberName);
         Assert.Equal(["Ada", "Byron"], Load(household.Id).Members.Select(m => m.FirstName));
 
-        profile.SaveCommand.Execute().Subscribe();
+        Run(profile.SaveCommand);
         await WaitFor<string>(() => Load(household.Id).PrimaryName == "Cara Lovelace" ? "" : null);
         var saved = Load(household.Id).Members.OrderBy(m => m.FirstName).Select(m => (m.FirstName, m.IsPrimary, m.VeteranStatus));
         Assert.Equal([("Ada", false, null), ("Cara", true, "Veteran")], saved);
@@ -273,43 +274,45 @@ public sealed class FrontDeskTests : ShellTestBase
     {
         var household = await CoreJobsTests.CreateHouseholdAsync();
         Overlay();
-        AppModel.OpenProfileCommand.Execute(household.Id).Subscribe();
+        Run(AppModel.OpenProfileCommand, household.Id);
         var profile = await ProfileAsync();
-        profile.SwitchTabCommand.Execute("Notes").Subscribe();
+        Run(profile.SwitchTabCommand, "Notes");
         var notes = profile.NotesTab;
 
         AddEditNoteViewModel? editor = null;
         foreach (var (content, expires) in new[] { ("Peanut allergy", 7), ("Old reminder", -1), ("Temporary", 30) })
         {
-            notes.AddNoteCommand.Execute().Subscribe();
+            Run(notes.AddNoteCommand);
             editor = await Modal(editor);
             editor.Content = content;
             editor.ExpirationDateLocal = DateTime.Today.AddDays(expires);
-            editor.SaveCommand.Execute().Subscribe();
+            Run(editor.SaveCommand);
             await WaitFor<HouseholdNote>(() => notes.ActiveNotes.Concat(notes.ExpiredNotes).FirstOrDefault(n => n.Content == content));
         }
         Assert.Equal("Old reminder", Assert.Single(notes.ExpiredNotes).Content);
         Assert.DoesNotContain(notes.DisplayNotes, n => n.IsExpired);
 
-        notes.EditNoteCommand.Execute(notes.ActiveNotes.Single(n => n.Content == "Peanut allergy")).Subscribe();
+        Run(notes.EditNoteCommand, notes.ActiveNotes.Single(n => n.Content == "Peanut allergy"));
         editor = await Modal(editor);
         editor.Content = "Severe peanut allergy";
-        editor.SaveCommand.Execute().Subscribe();
+        Run(editor.SaveCommand);
         await WaitFor<HouseholdNote>(() => notes.ActiveNotes.FirstOrDefault(n => n.Content == "Severe peanut allergy"));
-        notes.DeleteNoteCommand.Execute(notes.ActiveNotes.Single(n => n.Content == "Temporary")).Subscribe();
+        Run(notes.DeleteNoteCommand, notes.ActiveNotes.Single(n => n.Content == "Temporary"));
         using (var connection = DatabaseManager.GetConnection())
         {
             Assert.Equal(["Old reminder", "Severe peanut allergy"],
                 HouseholdNoteRepository.GetByHouseholdId(connection, household.Id).Select(n => n.Content).Order());
         }
 
-        profile.CancelCommand.Execute().Subscribe();
+        Run(profile.CancelCommand);
         var checkIn = CheckIn();
         checkIn.SearchQuery = household.HouseholdCode;
         await WaitFor<MemberSearchGridRow>(() => checkIn.SelectedMember);
-        checkIn.CreateEventCommand.Execute().Subscribe();
+        Run(checkIn.CreateEventCommand);
         var alert = await Modal<CheckInAlertViewModel>();
         Assert.Equal("Severe peanut allergy", Assert.Single(alert.AlertNotes).Content);
+        Run(alert.DismissCommand);
+        Run((await Modal<CheckInModalViewModel>()).CancelCommand);
     }
 
     [AvaloniaFact]
@@ -323,7 +326,7 @@ public sealed class FrontDeskTests : ShellTestBase
         async Task<CheckInModalViewModel> EnterCodeAsync(CheckInModalViewModel? previous)
         {
             checkIn.SearchQuery = household.HouseholdCode;
-            _ = checkIn.HandleSearchEnterAsync();
+            Run(checkIn.HandleSearchEnterAsync());
             var modal = await Modal(previous);
             await WaitFor<ServiceEventEditorState>(() => modal.EditorState);
             return modal;
@@ -331,17 +334,17 @@ public sealed class FrontDeskTests : ShellTestBase
 
         var first = await EnterCodeAsync(null);
         Assert.True(first.IsEligible);
-        first.SaveCommand.Execute().Subscribe();
+        Run(first.SaveCommand);
         await WaitFor<string>(() => EventsOf(household.Id).Count == 2 ? "" : null);
 
         var second = await EnterCodeAsync(first);
         Assert.False(second.IsEligible);
-        second.SaveCommand.Execute().Subscribe();
+        Run(second.SaveCommand);
         var prompt = await Shown<OverrideRequiredModal>();
         Click(prompt, "Cancel");
         Assert.Equal(2, EventsOf(household.Id).Count);
 
-        second.SaveCommand.Execute().Subscribe();
+        Run(second.SaveCommand);
         prompt = await Shown(prompt);
         prompt.FindControl<TextBox>("ReasonBox")!.Text = "Family emergency";
         Click(prompt, "Confirm");
@@ -357,28 +360,28 @@ public sealed class FrontDeskTests : ShellTestBase
             "7 Pine Rd", "", "Spokane", "WA", "99201", "", "",
             [new() { FirstName = "Grace", LastName = "Hopper", Birthday = new DateTime(1976, 12, 9), IsPrimary = true }]));
         Overlay();
-        AppModel.OpenProfileCommand.Execute(grace.Id).Subscribe();
+        Run(AppModel.OpenProfileCommand, grace.Id);
         var profile = await ProfileAsync();
 
-        profile.AddMemberCommand.Execute().Subscribe();
+        Run(profile.AddMemberCommand);
         var editor = await Modal<HouseholdMemberEditorViewModel>();
         editor.FirstNameField.Text = " byron ";
         editor.LastNameField.Text = "LOVELACE";
-        editor.SaveCommand.Execute().Subscribe();
+        Run(editor.SaveCommand);
         var sameName = await Modal<MemberDuplicateViewModel>();
         Assert.Equal(ada.HouseholdCode, sameName.HouseholdCode);
-        sameName.SaveAnywayCommand.Execute().Subscribe();
+        Run(sameName.SaveAnywayCommand);
         await WaitFor<HouseholdMember>(() => profile.Members.FirstOrDefault(m => m.FirstName == "byron"));
 
         profile.Address = "12 MAIN st ";
-        profile.SaveCommand.Execute().Subscribe();
+        Run(profile.SaveCommand);
         var sameAddress = await Modal<AddressDuplicateViewModel>();
         Assert.Equal(ada.HouseholdCode, sameAddress.HouseholdCode);
-        sameAddress.ContinueEditingCommand.Execute().Subscribe();
+        Run(sameAddress.ContinueEditingCommand);
         Assert.Equal("7 PINE RD", Load(grace.Id).Address1);
 
         profile.Unit = "Apt 3";
-        profile.SaveCommand.Execute().Subscribe();
+        Run(profile.SaveCommand);
         Assert.True(await profile.Completion);
         var saved = Load(grace.Id);
         Assert.Equal(("12 MAIN ST", "APT 3", 2), (saved.Address1, saved.Unit, saved.Members.Count));

@@ -88,7 +88,7 @@ public sealed class ReportsTests : ShellTestBase
         await Visit(grace, latest);
 
         var stats = new ReportsViewModel(AppModel.ModalService).PantryDayStatistics;
-        stats.Activator.Activate();
+        Activate(stats);
         Assert.Equal(DateOnly.FromDateTime(latest), stats.SelectedPantryDay!.Date);
         Assert.Equal((2, 4, 1, 1), (stats.UniqueHouseholdsServed, stats.TotalPeople, stats.ReturningHouseholds, stats.NewHouseholds));
         Assert.Equal("Spokane", Assert.Single(stats.CityDistributionSeries).Name);
@@ -111,7 +111,7 @@ public sealed class ReportsTests : ShellTestBase
         var monthly = new ReportsViewModel(AppModel.ModalService).MonthlyStatistics;
         monthly.SelectedYear = month.Year;
         monthly.SelectedMonth = month.Month;
-        monthly.Activator.Activate();
+        Activate(monthly);
         Assert.Equal((2, 4, 3), (monthly.UniqueHouseholdsServed, monthly.TotalPeople, monthly.CompletedServices));
 
         string? suggested = null;
@@ -132,13 +132,13 @@ public sealed class ReportsTests : ShellTestBase
     {
         var reports = new ReportsViewModel(AppModel.ModalService);
         var monthly = reports.MonthlyStatistics;
-        monthly.Activator.Activate();
+        Activate(monthly);
         Overlay();
 
-        monthly.EnterDeckStatsCommand.Execute().Subscribe();
+        Run(monthly.EnterDeckStatsCommand);
         var deck = await Modal<DeckStatsViewModel>();
         (deck.HouseholdTotal, deck.ChildTotal, deck.AdultTotal, deck.NumberOfPages) = (12, 5, 7, 3);
-        deck.SaveCommand.Execute().Subscribe();
+        Run(deck.SaveCommand);
         await WaitFor<string>(() => monthly.ManualDeckTotal == 12 ? monthly.DeckStatsStatusMessage : null);
         using (var connection = DatabaseManager.GetConnection())
         {
@@ -146,13 +146,13 @@ public sealed class ReportsTests : ShellTestBase
             Assert.Equal((4.0, 3), (row.HouseholdTotalAvg, row.PageCount ?? 0));
         }
 
-        monthly.EnterDeckStatsCommand.Execute().Subscribe();
+        Run(monthly.EnterDeckStatsCommand);
         deck = await Modal(deck);
         await WaitFor<string>(() => deck.HouseholdTotal == 12 ? "" : null);
         Assert.Equal((5, 7, 3), (deck.ChildTotal, deck.AdultTotal, deck.NumberOfPages));
-        deck.CancelCommand.Execute().Subscribe();
+        Run(deck.CancelCommand);
 
-        reports.YearlyStatistics.Activator.Activate();
+        Activate(reports.YearlyStatistics);
         Assert.Equal(12, reports.YearlyStatistics.ManualDeckTotal);
     }
 
@@ -164,7 +164,7 @@ public sealed class ReportsTests : ShellTestBase
         await Visit(grace, DateTime.Today);
 
         var yearly = new ReportsViewModel(AppModel.ModalService).YearlyStatistics;
-        yearly.Activator.Activate();
+        Activate(yearly);
         Assert.Equal((2, 4, 2), (yearly.UniqueHouseholdsServed, yearly.TotalPeople, yearly.CompletedServices));
 
         // The view answers the picker: outside a window it has no storage provider and says "no path".
@@ -186,7 +186,7 @@ public sealed class ReportsTests : ShellTestBase
     public async Task PrintFormsExportTheRegistrationFormAndPrintTheDeckSignInSheet()
     {
         Overlay();
-        AppModel.PrintFormsCommand.Execute().Subscribe();
+        Run(AppModel.PrintFormsCommand);
         var forms = await Modal<PrintFormsViewModel>();
 
         var saved = Path.Combine(DataDir, forms.BuildSuggestedFileName());
@@ -208,37 +208,38 @@ public sealed class ReportsTests : ShellTestBase
         var ada = await CoreJobsTests.CreateHouseholdAsync();
         await AppModel.Shell.InitialiseAsync("Admin", null);
         Overlay();
-        AppModel.OpenProfileCommand.Execute(ada.Id).Subscribe();
+        Run(AppModel.OpenProfileCommand, ada.Id);
         var profile = await Modal<HouseholdProfileViewModel>();
         await WaitFor<string>(() => profile.IsLoading ? null : "");
-        profile.SwitchTabCommand.Execute("IdCards").Subscribe();
+        Run(profile.SwitchTabCommand, "IdCards");
 
-        for (var i = 0; i < 10; i++) profile.IncrementCardCountCommand.Execute().Subscribe();
+        for (var i = 0; i < 10; i++) Run(profile.IncrementCardCountCommand);
         Assert.Equal(8, profile.CardCount);
-        for (var i = 0; i < 10; i++) profile.DecrementCardCountCommand.Execute().Subscribe();
+        for (var i = 0; i < 10; i++) Run(profile.DecrementCardCountCommand);
         Assert.Equal(1, profile.CardCount);
 
-        profile.IncrementCardCountCommand.Execute().Subscribe();
-        profile.IncrementCardCountCommand.Execute().Subscribe();
-        profile.PrintIdCardsCommand.Execute().Subscribe();
+        Run(profile.IncrementCardCountCommand);
+        Run(profile.IncrementCardCountCommand);
+        Run(profile.PrintIdCardsCommand);
         var (pages, text) = await OpenedPdf("IdCards_");
         Assert.Equal(1, pages);
         Assert.Equal(3, text.Split("H00001").Length - 1);
-        profile.DecrementCardCountCommand.Execute().Subscribe();
-        profile.PrintIdCardsCommand.Execute().Subscribe();
+        Run(profile.DecrementCardCountCommand);
+        Run(profile.PrintIdCardsCommand);
         await OpenedPdf("IdCards_");
         await WaitFor<string>(() => profile.IdCardPrintHistory.Count == 2 ? "" : null);
         Assert.Equal(new[] { 2, 3 }, profile.IdCardPrintHistory.Select(r => r.CardCount).Order());
 
-        profile.RequestDeletePrintLineCommand.Execute(profile.IdCardPrintHistory.Single(r => r.CardCount == 2).LineId).Subscribe();
-        profile.ConfirmDeletePrintLineCommand.Execute().Subscribe();
+        Run(profile.RequestDeletePrintLineCommand, profile.IdCardPrintHistory.Single(r => r.CardCount == 2).LineId);
+        Run(profile.ConfirmDeletePrintLineCommand);
         Assert.Equal(3, Assert.Single(profile.IdCardPrintHistory).CardCount);
 
-        profile.ShowClearIdCardHistoryCommand.Execute().Subscribe();
+        Run(profile.ShowClearIdCardHistoryCommand);
         Assert.True(profile.IsConfirmClearIdCardHistoryVisible);
-        profile.ConfirmClearIdCardHistoryCommand.Execute().Subscribe();
+        Run(profile.ConfirmClearIdCardHistoryCommand);
         Assert.Empty(profile.IdCardPrintHistory);
         Assert.Empty(new IdCardPrintService().ListHouseholdHistory("H00001"));
+        Run(profile.CancelCommand);
     }
 
     [AvaloniaFact]
@@ -247,16 +248,16 @@ public sealed class ReportsTests : ShellTestBase
         Overlay();
         var admin = new AdminViewModel(AppModel);
         var cards = admin.PrintIdCards;
-        cards.Activator.Activate();
+        Activate(cards);
         Assert.Equal(1, cards.StartingCode);
 
         cards.IdCardReturnAddress = "PO Box 9, Cheney WA";
-        cards.SaveSettingsCommand.Execute().Subscribe();
+        Run(cards.SaveSettingsCommand);
         using (var connection = DatabaseManager.GetConnection())
             Assert.Equal("PO Box 9, Cheney WA", ConfigRepository.GetValue(connection, "id_card_return_address"));
 
         cards.CommitNumberToPrint(16);
-        cards.PrintIdCardsCommand.Execute().Subscribe();
+        Run(cards.PrintIdCardsCommand);
         var (pages, text) = await OpenedPdf("IdCards_");
         Assert.Equal(2, pages);
         Assert.Contains("H00016", text);
@@ -265,7 +266,7 @@ public sealed class ReportsTests : ShellTestBase
         await WaitFor<string>(() => cards.StartingCode == 17 ? "" : null);
 
         cards.SelectHistoryEntry(Assert.Single(cards.PrintHistory).SelectionKey);
-        cards.RequestDeleteHistoryEntryCommand.Execute().Subscribe();
+        Run(cards.RequestDeleteHistoryEntryCommand);
         var confirm = await WaitFor<IdCardPrintDeleteConfirmModal>(() => Overlay().Children.OfType<IdCardPrintDeleteConfirmModal>().FirstOrDefault());
         Dispatcher.UIThread.RunJobs();
         Assert.Contains(confirm.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Delete print job H00001") == true);
@@ -273,14 +274,14 @@ public sealed class ReportsTests : ShellTestBase
         await WaitFor<string>(() => cards.PrintHistory.Count == 0 ? "" : null);
         Assert.Equal(1, cards.StartingCode);
 
-        cards.PrintIdCardsCommand.Execute().Subscribe();
+        Run(cards.PrintIdCardsCommand);
         await OpenedPdf("IdCards_");
-        cards.ShowResetAllConfirmCommand.Execute().Subscribe();
+        Run(cards.ShowResetAllConfirmCommand);
         var reset = await Modal<IdCardPrintResetAllConfirmViewModel>();
         reset.ConfirmInput = "reset";
         Assert.False(await reset.ConfirmCommand.CanExecute.FirstAsync());
         reset.ConfirmInput = "RESET";
-        reset.ConfirmCommand.Execute().Subscribe();
+        Run(reset.ConfirmCommand);
         await WaitFor<string>(() => cards.PrintHistory.Count == 0 ? "" : null);
         Assert.Empty(new IdCardPrintService().ListFullIdCardPrintHistory());
     }
@@ -295,16 +296,17 @@ public sealed class ReportsTests : ShellTestBase
         await AppModel.Shell.InitialiseAsync("Entry", null);
         var ada = await CoreJobsTests.CreateHouseholdAsync();
         Overlay();
-        AppModel.OpenProfileCommand.Execute(ada.Id).Subscribe();
+        Run(AppModel.OpenProfileCommand, ada.Id);
         var profile = await Modal<HouseholdProfileViewModel>();
         await WaitFor<string>(() => profile.IsLoading ? null : "");
 
-        profile.PrintIdCardsCommand.Execute().Subscribe();
+        Run(profile.PrintIdCardsCommand);
         await OpenedPdf("IdCards_");
         var row = await WaitFor<IdCardPrintHistoryRowViewModel>(() => profile.IdCardPrintHistory.FirstOrDefault());
         Assert.False(row.CanDelete);
         Assert.False(await profile.ConfirmClearIdCardHistoryCommand.CanExecute.FirstAsync());
         Assert.Single(new IdCardPrintService().ListHouseholdHistory("H00001"));
+        Run(profile.CancelCommand);
     }
 
     [AvaloniaFact]

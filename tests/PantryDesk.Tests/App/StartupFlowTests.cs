@@ -13,7 +13,7 @@ public sealed class StartupFlowTests : TestDatabase
     }
 
     /// <summary>Runs the UI thread's queue until the condition holds.</summary>
-    internal static async Task<T> WaitFor<T>(Func<object?> read) where T : class
+    internal static async Task<T> WaitFor<T>(Func<object?> read, string? what = null) where T : class
     {
         for (var i = 0; i < 500; i++)
         {
@@ -24,7 +24,7 @@ public sealed class StartupFlowTests : TestDatabase
             }
             await Task.Delay(10);
         }
-        throw new TimeoutException($"Timed out waiting for {typeof(T).Name}; last value: {read()}");
+        throw new TimeoutException($"Timed out waiting for {what ?? typeof(T).Name}; last value: {read()}");
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
@@ -32,11 +32,11 @@ public sealed class StartupFlowTests : TestDatabase
     {
         var app = new AppViewModel();
         var callbacks = new AvaloniaStartupCallbacks(app);
-        _ = new ApplicationStartup(app.BackupPassphraseService, app.BackupPassphraseStore).RunAsync(callbacks);
+        Run(new ApplicationStartup(app.BackupPassphraseService, app.BackupPassphraseStore).RunAsync(callbacks));
 
         var entry = await WaitFor<LoginViewModel>(() => app.CurrentViewModel);
         Assert.False(entry.HasLiveDatabase);
-        entry.GetStartedCommand.Execute().Subscribe();
+        Run(entry.GetStartedCommand);
 
         var wizard = await WaitFor<GetStartedWizardViewModel>(() => app.CurrentViewModel);
         var passwords = Assert.IsType<GetStartedPasswordsStepViewModel>(wizard.CurrentStepViewModel);
@@ -44,25 +44,25 @@ public sealed class StartupFlowTests : TestDatabase
         passwords.AdminPassword = passwords.AdminPasswordConfirm = "admin1";
         passwords.DeckPassword = "deck1";
         passwords.DeckPasswordConfirm = "deck2";
-        wizard.ContinueCommand.Execute().Subscribe();
+        Run(wizard.ContinueCommand);
         Dispatcher.UIThread.RunJobs();
         Assert.Same(passwords, wizard.CurrentStepViewModel);
         Assert.NotEmpty(passwords.ErrorMessage);
 
         passwords.DeckPasswordConfirm = "deck1";
-        wizard.ContinueCommand.Execute().Subscribe();
+        Run(wizard.ContinueCommand);
         await WaitFor<GetStartedPantryInfoStepViewModel>(() => wizard.CurrentStepViewModel);
-        wizard.ContinueCommand.Execute().Subscribe();
+        Run(wizard.ContinueCommand);
 
         var login = await WaitFor<LoginViewModel>(() => app.CurrentViewModel is LoginViewModel l && l.HasLiveDatabase ? l : null);
         login.Username = "Admin";
         login.Password = "entry1";
-        login.LoginCommand.Execute().Subscribe();
+        Run(login.LoginCommand);
         await WaitFor<string>(() => string.IsNullOrEmpty(login.ErrorMessage) ? null : login.ErrorMessage);
         Assert.False(SessionManager.IsLoggedIn);
 
         login.Password = "admin1";
-        login.LoginCommand.Execute().Subscribe();
+        Run(login.LoginCommand);
         await WaitFor<CheckInViewModel>(() => app.ActiveTab);
         Assert.Equal("Admin", SessionManager.CurrentRole);
         SessionManager.Logout();

@@ -145,7 +145,7 @@ public sealed class BackupTests : TestDatabase
         using var admin = new AdminViewModel(_app);
         var backup = admin.DataBackup;
 
-        backup.BackupNowCommand.Execute().Subscribe();
+        Run(backup.BackupNowCommand);
         await Until(() => backup.CloudBackupStatusMessage == "Cloud backup completed.");
 
         var key = Assert.Single(ListKeys());
@@ -169,7 +169,7 @@ public sealed class BackupTests : TestDatabase
         backup.SaveLocalBackupPicker.RegisterHandler(context => context.SetOutput(target));
         backup.LocalBackupRetentionCount = 2;
 
-        backup.SaveLocalBackupCommand.Execute().Subscribe();
+        Run(backup.SaveLocalBackupCommand);
         await Until(() => backup.LocalBackupStatusIsSuccess);
 
         Assert.Equal(
@@ -255,26 +255,26 @@ public sealed class BackupTests : TestDatabase
         SessionManager.Logout();
         UseAnotherComputer();
         _app = new AppViewModel();
-        _ = new ApplicationStartup(_app.BackupPassphraseService, _app.BackupPassphraseStore).RunAsync(new AvaloniaStartupCallbacks(_app));
+        Run(new ApplicationStartup(_app.BackupPassphraseService, _app.BackupPassphraseStore).RunAsync(new AvaloniaStartupCallbacks(_app)));
 
         var entry = await WaitFor<LoginViewModel>(() => _app.CurrentViewModel);
         Assert.False(entry.HasLiveDatabase);
-        entry.RestoreCommand.Execute().Subscribe();
+        Run(entry.RestoreCommand);
         var wizard = await WaitFor<RestoreWizardViewModel>(() => _app.CurrentViewModel);
         wizard.OpenLocalBackupPicker.RegisterHandler(context => context.SetOutput(file));
         wizard.RestoreFromLocal = true;
-        wizard.PickLocalFileCommand.Execute().Subscribe();
+        Run(wizard.PickLocalFileCommand);
         wizard.AdminPassword = "wrong1";
         await Until(() => wizard.HasLocalBackupSelected);
-        wizard.RestoreCommand.Execute().Subscribe();
+        Run(wizard.RestoreCommand);
         await Until(() => wizard.ErrorMessage.Length > 0);
 
         wizard.AdminPassword = "admin1";
-        wizard.RestoreCommand.Execute().Subscribe();
+        Run(wizard.RestoreCommand);
         var login = await WaitFor<LoginViewModel>(() => _app.CurrentViewModel is LoginViewModel l && l.HasLiveDatabase ? l : null);
         login.Username = "Admin";
         login.Password = "admin1";
-        login.LoginCommand.Execute().Subscribe();
+        Run(login.LoginCommand);
         await WaitFor<CheckInViewModel>(() => _app.ActiveTab);
         Assert.Equal("Backed Up Pantry", PantryName());
     }
@@ -287,19 +287,19 @@ public sealed class BackupTests : TestDatabase
         using var admin = new AdminViewModel(_app);
         var backup = admin.DataBackup;
         backup.ExportFolderPicker.RegisterHandler(context => context.SetOutput(folder));
-        backup.BrowseExportFolderCommand.Execute().Subscribe();
+        Run(backup.BrowseExportFolderCommand);
         await Until(() => backup.ExportFolderPath == folder);
 
-        backup.ExportDataCommand.Execute().Subscribe();
+        Run(backup.ExportDataCommand);
         await Until(() => backup.ExportStatusIsSuccess);
         Assert.Contains(Directory.GetFiles(folder), f => f.EndsWith("-households.csv", StringComparison.Ordinal));
 
-        backup.ExportDataCommand.Execute().Subscribe();
+        Run(backup.ExportDataCommand);
         await Until(() => backup.IsConfirmExportVisible);
-        backup.CancelExportCommand.Execute().Subscribe();
+        Run(backup.CancelExportCommand);
 
         backup.IsExportingJson = true;
-        backup.ExportDataCommand.Execute().Subscribe();
+        Run(backup.ExportDataCommand);
         await Until(() => Directory.GetFiles(folder, "*.json").Length == 1);
         Assert.Contains("\"households\"", await File.ReadAllTextAsync(Directory.GetFiles(folder, "*.json")[0]));
     }
@@ -323,7 +323,7 @@ public sealed class BackupTests : TestDatabase
         Assert.Equal("This will reduce stored cloud backups from 3 to about 2. Continue?", backup.RetentionChangePrompt);
         Assert.Equal(3, ListKeys().Count);
 
-        backup.ConfirmRetentionChangeCommand.Execute().Subscribe();
+        Run(backup.ConfirmRetentionChangeCommand);
         await Until(() => ListKeys().Count == 2);
         Assert.Equal(["pantrydesk-20200102T100000.enc", "pantrydesk-20200103T100000.enc"], ListKeys());
         Assert.Equal(2, BackupRetentionSettings.GetCloudRetentionCount());
@@ -367,7 +367,7 @@ public sealed class BackupTests : TestDatabase
             _app.UpdateService, _app.ModalService, new PostLoginStartupGateOptions(null, detection.Entry, _config, () => shutdownRequested = true));
         await gate.RunGateAsync();
         Assert.True(gate.IsReady);
-        gate.OkCommand.Execute().Subscribe();
+        Run(gate.OkCommand);
 
         Assert.True(shutdownRequested);
         var request = PendingRestoreRequest.Load()!;
