@@ -32,7 +32,8 @@ public sealed class ReportsTests : ShellTestBase
         var bin = Directory.CreateDirectory(Path.Combine(DataDir, "bin")).FullName;
         Directory.CreateDirectory(OpenedDir);
         var opener = Path.Combine(bin, "xdg-open");
-        File.WriteAllText(opener, $"#!/bin/sh\ncp \"$1\" \"{OpenedDir}/\"\n");
+        // Copied under a hidden name and then renamed, so a file the test sees is whole.
+        File.WriteAllText(opener, $"#!/bin/sh\ncp \"$1\" \"{OpenedDir}/.$$\" && mv \"{OpenedDir}/.$$\" \"{OpenedDir}/$(basename \"$1\")\"\n");
         File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + _path);
 
@@ -51,9 +52,7 @@ public sealed class ReportsTests : ShellTestBase
     /// <summary>The text of the PDF the opener was handed whose name starts with <paramref name="prefix"/>.</summary>
     private async Task<(int Pages, string Text)> OpenedPdf(string prefix)
     {
-        var file = await WaitFor<string>(() => Directory.GetFiles(OpenedDir, prefix + "*.pdf")
-            .FirstOrDefault(f => new FileInfo(f).Length > 0));
-        await Task.Delay(100);
+        var file = await WaitFor<string>(() => Directory.GetFiles(OpenedDir, prefix + "*.pdf").FirstOrDefault());
         var read = Read(file);
         File.Delete(file);
         return read;

@@ -1,4 +1,5 @@
 using System.Reactive;
+using System.Reactive.Linq;
 using System.Text.RegularExpressions;
 using Amazon.Runtime;
 using Amazon.S3;
@@ -299,9 +300,8 @@ public sealed class BackupTests : TestDatabase
         Run(backup.CancelExportCommand);
 
         backup.IsExportingJson = true;
-        Run(backup.ExportDataCommand);
-        await Until(() => Directory.GetFiles(folder, "*.json").Length == 1);
-        Assert.Contains("\"households\"", await File.ReadAllTextAsync(Directory.GetFiles(folder, "*.json")[0]));
+        await backup.ExportDataCommand.Execute();
+        Assert.Contains("\"households\"", await File.ReadAllTextAsync(Assert.Single(Directory.GetFiles(folder, "*.json"))));
     }
 
     [AvaloniaFact]
