@@ -206,7 +206,9 @@ public sealed class FrontDeskTests : ShellTestBase
         Assert.Single(profile.FilteredServiceHistory);
         profile.Phone = "5095550199";
         Run(profile.SaveCommand);
-        await WaitFor<string>(() => Load(household.Id).Phone == "5095550199" ? "" : null);
+        // Closed only once the save has refreshed the households list, so the next profile opens alone.
+        await WaitFor<string>(() => Overlay().Children.Any(c => c.DataContext == profile) ? null : "");
+        Assert.Equal("5095550199", Load(household.Id).Phone);
 
         var households = new HouseholdsViewModel(AppModel);
         Activate(households);

@@ -278,6 +278,8 @@ public sealed class BackupTests : TestDatabase
         Run(login.LoginCommand);
         await WaitFor<CheckInViewModel>(() => _app.ActiveTab);
         Assert.Equal("Backed Up Pantry", PantryName());
+        // Sign-in starts a catch-up cloud backup in the background, as this computer never backed up.
+        await WaitFor<object>(() => _app.Shell.LastCloudBackupTime);
     }
 
     [AvaloniaFact]
