@@ -26,14 +26,6 @@ public sealed class FrontDeskTests : ShellTestBase
         modal.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, label))
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-    /// <summary>The household profile modal once it has loaded.</summary>
-    private async Task<HouseholdProfileViewModel> ProfileAsync(HouseholdProfileViewModel? previous = null)
-    {
-        var profile = await Modal(previous);
-        await WaitFor<string>(() => profile.IsLoading ? null : "");
-        return profile;
-    }
-
     private static Household Load(int householdId)
     {
         using var connection = DatabaseManager.GetConnection();
@@ -238,9 +230,7 @@ public sealed class FrontDeskTests : ShellTestBase
     public async Task MembersChangeWithTheProfileAndAreWrittenOnlyWhenItIsSaved()
     {
         var household = await CoreJobsTests.CreateHouseholdAsync();
-        Overlay();
-        Run(AppModel.OpenProfileCommand, household.Id);
-        var profile = await ProfileAsync();
+        var profile = await OpenProfileAsync(household.Id);
 
         Run(profile.AddMemberCommand);
         var editor = await Modal<HouseholdMemberEditorViewModel>();
@@ -275,9 +265,7 @@ public sealed class FrontDeskTests : ShellTestBase
     public async Task NotesAreAddedEditedDeletedAndOnlyUnexpiredAlertsShowAtCheckIn()
     {
         var household = await CoreJobsTests.CreateHouseholdAsync();
-        Overlay();
-        Run(AppModel.OpenProfileCommand, household.Id);
-        var profile = await ProfileAsync();
+        var profile = await OpenProfileAsync(household.Id);
         Run(profile.SwitchTabCommand, "Notes");
         var notes = profile.NotesTab;
 
@@ -361,9 +349,7 @@ public sealed class FrontDeskTests : ShellTestBase
         var grace = await new HouseholdCreationService().CreateAsync(new NewHouseholdRequest(
             "7 Pine Rd", "", "Spokane", "WA", "99201", "", "",
             [new() { FirstName = "Grace", LastName = "Hopper", Birthday = new DateTime(1976, 12, 9), IsPrimary = true }]));
-        Overlay();
-        Run(AppModel.OpenProfileCommand, grace.Id);
-        var profile = await ProfileAsync();
+        var profile = await OpenProfileAsync(grace.Id);
 
         Run(profile.AddMemberCommand);
         var editor = await Modal<HouseholdMemberEditorViewModel>();

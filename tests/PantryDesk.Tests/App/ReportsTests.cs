@@ -206,10 +206,7 @@ public sealed class ReportsTests : ShellTestBase
     {
         var ada = await CoreJobsTests.CreateHouseholdAsync();
         await AppModel.Shell.InitialiseAsync("Admin", null);
-        Overlay();
-        Run(AppModel.OpenProfileCommand, ada.Id);
-        var profile = await Modal<HouseholdProfileViewModel>();
-        await WaitFor<string>(() => profile.IsLoading ? null : "");
+        var profile = await OpenProfileAsync(ada.Id);
         Run(profile.SwitchTabCommand, "IdCards");
 
         for (var i = 0; i < 10; i++) Run(profile.IncrementCardCountCommand);
@@ -294,10 +291,7 @@ public sealed class ReportsTests : ShellTestBase
         AppModel = new AppViewModel();
         await AppModel.Shell.InitialiseAsync("Entry", null);
         var ada = await CoreJobsTests.CreateHouseholdAsync();
-        Overlay();
-        Run(AppModel.OpenProfileCommand, ada.Id);
-        var profile = await Modal<HouseholdProfileViewModel>();
-        await WaitFor<string>(() => profile.IsLoading ? null : "");
+        var profile = await OpenProfileAsync(ada.Id);
 
         Run(profile.PrintIdCardsCommand);
         await OpenedPdf("IdCards_");

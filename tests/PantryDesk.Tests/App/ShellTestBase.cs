@@ -49,6 +49,22 @@ public abstract class ShellTestBase : TestDatabase
         WaitFor<T>(() => Overlay().Children.Select(c => c.DataContext).OfType<T>()
             .FirstOrDefault(m => !ReferenceEquals(m, previous)));
 
+    /// <summary>The household profile modal other than <paramref name="previous"/>, once it has loaded.</summary>
+    protected async Task<HouseholdProfileViewModel> ProfileAsync(HouseholdProfileViewModel? previous = null)
+    {
+        var profile = await Modal(previous);
+        await WaitFor<string>(() => profile.IsLoading ? null : "");
+        return profile;
+    }
+
+    /// <summary>Opens the household's profile as the shell does and returns it once it has loaded.</summary>
+    protected Task<HouseholdProfileViewModel> OpenProfileAsync(int householdId)
+    {
+        Overlay();
+        Run(AppModel.OpenProfileCommand, householdId);
+        return ProfileAsync();
+    }
+
     /// <summary>A modal without a view model (override reason, unsaved changes).</summary>
     protected Task<TModal> Shown<TModal>(TModal? previous = null) where TModal : Control =>
         WaitFor<TModal>(() => Overlay().Children.OfType<TModal>().FirstOrDefault(m => !ReferenceEquals(m, previous)));
