@@ -194,11 +194,12 @@ public sealed class DeckStatsViewModel : ViewModelBase
                 PageCount = NumberOfPages
             };
 
+            // The rest runs back on the UI thread: IsBusy drives the Save button's enabled state.
             await Task.Run(() =>
             {
                 using var connection = _connectionFactory();
                 DeckStatsRepository.Upsert(connection, entity);
-            }).ConfigureAwait(false);
+            }).ConfigureAwait(true);
 
             // Completion resolves true only on success; a failed save leaves it pending so the
             // form can be saved again or cancelled.
