@@ -97,13 +97,13 @@ public sealed class ServiceEventFormOrchestrator : ViewModelBase
             if (_options.EnableEligibilityRefreshOnDateChange)
             {
                 // Throttle waits for 200 ms without a new date before querying, so fast date
-                // picking issues one eligibility check. The result is observed on the main thread
-                // because the service call resumes off it.
+                // picking issues one eligibility check. The throttle fires on a timer thread, so the
+                // refresh is moved to the main thread before it runs and sets its properties there.
                 this.WhenAnyValue(x => x.EventDate)
                     .Skip(1)
                     .Throttle(TimeSpan.FromMilliseconds(200))
-                    .SelectMany(_ => Observable.FromAsync(RefreshEligibilityForCurrentDateAsync))
                     .ObserveOn(RxSchedulers.MainThreadScheduler)
+                    .SelectMany(_ => Observable.FromAsync(RefreshEligibilityForCurrentDateAsync))
                     .Subscribe()
                     .DisposeWith(disposables);
             }

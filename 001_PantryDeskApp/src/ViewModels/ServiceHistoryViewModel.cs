@@ -102,8 +102,8 @@ public sealed class ServiceHistoryViewModel : ViewModelBase
                     x => x.SelectedVisitType,
                     x => x.SelectedStatus)
                 .Throttle(TimeSpan.FromMilliseconds(300))
-                .SelectMany(_ => Observable.FromAsync(LoadEventsAsync))
                 .ObserveOn(RxSchedulers.MainThreadScheduler)
+                .SelectMany(_ => Observable.FromAsync(LoadEventsAsync))
                 .Subscribe());
         });
     }

@@ -137,8 +137,15 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
         var appointments = new AppointmentsViewModel(AppModel);
         Activate(appointments);
 
-        var booking = await BookAsync(appointments, household);
-        Assert.False(booking.IsEligible);
+        // The modal's eligibility follows a newly picked date: another month is open, the served one is not.
+        Run(appointments.AddAppointmentCommand);
+        var booking = await Modal<AddAppointmentModalViewModel>();
+        await booking.OnMemberResolvedAsync(await FindAsync(household.HouseholdCode!));
+        booking.EventDateLocal = DateTime.Today.AddMonths(2);
+        await WaitFor<string>(() => booking.IsEligible ? "" : null, "eligible in the newly picked month");
+        booking.EventDateLocal = DateTime.Today.AddDays(1);
+        await WaitFor<string>(() => booking.IsEligible ? null : "", "ineligible in the served month");
+        Run(booking.SaveCommand);
         var prompt = await WaitFor<OverrideRequiredModal>(() => Overlay().Children.OfType<OverrideRequiredModal>().FirstOrDefault());
         var confirm = prompt.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Confirm"));
         confirm.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
