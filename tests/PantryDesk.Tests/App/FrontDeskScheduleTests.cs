@@ -33,12 +33,19 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
         return ServiceEventRepository.GetByHouseholdId(connection, household.Id);
     }
 
-    /// <summary>Add Appointment → member picked → Add, for the given day (tomorrow when null).</summary>
-    private async Task<AddAppointmentModalViewModel> BookAsync(AppointmentsViewModel appointments, Household household, DateTime? day = null)
+    /// <summary>Add Appointment → member picked.</summary>
+    private async Task<AddAppointmentModalViewModel> OpenBookingAsync(AppointmentsViewModel appointments, Household household)
     {
         Run(appointments.AddAppointmentCommand);
         var modal = await Modal<AddAppointmentModalViewModel>();
         await modal.OnMemberResolvedAsync(await FindAsync(household.HouseholdCode!));
+        return modal;
+    }
+
+    /// <summary>Add Appointment → member picked → Add, for the given day (tomorrow when null).</summary>
+    private async Task<AddAppointmentModalViewModel> BookAsync(AppointmentsViewModel appointments, Household household, DateTime? day = null)
+    {
+        var modal = await OpenBookingAsync(appointments, household);
         if (day is not null)
         {
             modal.EventDateLocal = day;
@@ -138,9 +145,7 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
         Activate(appointments);
 
         // The modal's eligibility follows a newly picked date: another month is open, the served one is not.
-        Run(appointments.AddAppointmentCommand);
-        var booking = await Modal<AddAppointmentModalViewModel>();
-        await booking.OnMemberResolvedAsync(await FindAsync(household.HouseholdCode!));
+        var booking = await OpenBookingAsync(appointments, household);
         booking.EventDateLocal = DateTime.Today.AddMonths(2);
         await WaitFor<string>(() => booking.IsEligible ? "" : null, "eligible in the newly picked month");
         booking.EventDateLocal = DateTime.Today.AddDays(1);
