@@ -109,7 +109,7 @@ namespace CompiledAvaloniaXaml
             /// (12,8). BasedOn needs PantryDateTimePickerSpinnerButton already defined as a static
             /// resource, or the lookup fails.
             /// </summary>
-            public static object Build_5(IServiceProvider provider)
+            public static unsafe object Build_5(IServiceProvider provider)
             {
                 return new ControlTheme
                 {
@@ -117,7 +117,10 @@ namespace CompiledAvaloniaXaml
                     BasedOn = (ControlTheme)new StaticResourceExtension("PantryDateTimePickerSpinnerButton").ProvideValue(provider),
                     Setters =
                     {
-                        new Setter(ContentControl.ContentProperty, CreateSpinnerArrow(provider, "M0,8 L6,0 12,8")),
+                        new Setter(ContentControl.ContentProperty, new Template
+                        {
+                            Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&BuildUpArrow, provider)
+                        }),
                     },
                 };
             }
@@ -126,7 +129,7 @@ namespace CompiledAvaloniaXaml
             /// This is the down arrow, the mirror of the up path with its apex at (6,8). It shares
             /// the same base theme, so only the content differs.
             /// </summary>
-            public static object Build_6(IServiceProvider provider)
+            public static unsafe object Build_6(IServiceProvider provider)
             {
                 return new ControlTheme
                 {
@@ -134,7 +137,10 @@ namespace CompiledAvaloniaXaml
                     BasedOn = (ControlTheme)new StaticResourceExtension("PantryDateTimePickerSpinnerButton").ProvideValue(provider),
                     Setters =
                     {
-                        new Setter(ContentControl.ContentProperty, CreateSpinnerArrow(provider, "M0,0 L6,8 12,0")),
+                        new Setter(ContentControl.ContentProperty, new Template
+                        {
+                            Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&BuildDownArrow, provider)
+                        }),
                     },
                 };
             }
@@ -192,6 +198,10 @@ namespace CompiledAvaloniaXaml
             /// This builds a fresh Path for each call, so every arrow button gets its own arrow
             /// instance.
             /// </summary>
+            private static object BuildUpArrow(IServiceProvider provider) => CreateSpinnerArrow(provider, "M0,8 L6,0 12,8");
+
+            private static object BuildDownArrow(IServiceProvider provider) => CreateSpinnerArrow(provider, "M0,0 L6,8 12,0");
+
             private static Path CreateSpinnerArrow(IServiceProvider provider, string data)
             {
                 var arrow = new Path();
