@@ -295,14 +295,14 @@ namespace CompiledAvaloniaXaml
                 var obj77 = obj3;
                 var obj78 = new global::Avalonia.Styling.Style
                 {
-                    // Selection hides the SelectedBackground rectangle. A selected day is marked
-                    // only by its text colour, not by a fill.
+                    // Selection shows the SelectedBackground rectangle. A selected day is marked
+                    // by that fill, not by its text colour.
                     @Selector = global::Avalonia.Styling.Selectors.Name(global::Avalonia.Styling.Selectors.OfType(global::Avalonia.Styling.Selectors.Template(global::Avalonia.Styling.Selectors.Class(global::Avalonia.Styling.Selectors.Nesting((global::Avalonia.Styling.Selector)null), ":selected")), typeof(global::Avalonia.Controls.Shapes.Rectangle)), "SelectedBackground")
                 };
                 ((global::Avalonia.Styling.StyleBase)obj78).Add((global::Avalonia.Styling.SetterBase)((global::Avalonia.Styling.SetterBase)new global::Avalonia.Styling.Setter
                 {
                     @Property = global::Avalonia.Visual.IsVisibleProperty,
-                    @Value = false
+                    @Value = true
                 }));
                 ((global::Avalonia.Styling.StyleBase)obj77).Add((global::Avalonia.Styling.IStyle)obj78);
                 var obj79 = obj3;
