@@ -202,9 +202,14 @@ public sealed class AddAppointmentModalViewModel : ViewModelBase
 
         SetSaveError(null);
 
-        // Assumes both pickers hold values; clearing either in the UI would make Value throw here,
-        // which the catch below does not cover.
-        var combinedLocal = EventDateLocal!.Value.Date + EventTimeLocal!.Value;
+        // Both pickers must hold values; a cleared picker shows an error instead of saving.
+        if (EventDateLocal is null || EventTimeLocal is null)
+        {
+            SetSaveError("Select a date and time.");
+            return;
+        }
+
+        var combinedLocal = EventDateLocal.Value.Date + EventTimeLocal.Value;
         // The offset is looked up for the combined local time, not for now, so a date across a
         // daylight-saving change gets its own offset; e.g. a summer slot booked in winter keeps
         // the summer offset.
@@ -259,6 +264,8 @@ public sealed class AddAppointmentModalViewModel : ViewModelBase
         // The household counts as eligible if any single member's enrollment result is eligible.
         IsEligible = sortedEnrollment.Any(x => x.Result.Eligible);
         EligibilityLabel = IsEligible ? "Eligible" : "Not Eligible";
+        this.RaisePropertyChanged(nameof(IsEligible));
+        this.RaisePropertyChanged(nameof(EligibilityLabel));
 
         HouseholdCode = household.HouseholdCode.Value;
         HouseholdSize = household.Members.Count;
@@ -266,6 +273,7 @@ public sealed class AddAppointmentModalViewModel : ViewModelBase
         LastServiceSummary = household.LastServiceDateLocal is { } last
             ? $"Last service: {last.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}"
             : "—";
+        this.RaisePropertyChanged(nameof(LastServiceSummary));
 
         // Blank names show as "(No name)", and the same placeholder is chosen when the first
         // member has no name, so the selection always matches a list entry.
