@@ -165,6 +165,8 @@ public sealed class BackupTests : TestDatabase
         File.WriteAllText(Path.Combine(folder, "pantrydesk-20200101T090000.enc"), "old");
         File.WriteAllText(Path.Combine(folder, "pantrydesk-20200102T090000.enc"), "old");
         var target = Path.Combine(folder, LocalUsbBackupService.BuildBackupFileName());
+        // A computer without cloud storage still saves and restores local backups.
+        Environment.SetEnvironmentVariable(AppConfig.B2EndpointEnvironmentVariable, null);
         using var admin = new AdminViewModel(_app);
         var backup = admin.DataBackup;
         backup.SaveLocalBackupPicker.RegisterHandler(context => context.SetOutput(target));
@@ -179,6 +181,7 @@ public sealed class BackupTests : TestDatabase
         Assert.Equal(BackupIndicatorColor.Green, _app.Shell.LocalBackupIndicatorColor);
         var plaintext = BackupRestoreService.DecryptBlob(await File.ReadAllBytesAsync(target), "admin1");
         Assert.StartsWith("SQLite format 3", System.Text.Encoding.ASCII.GetString(plaintext, 0, 15));
+        Assert.True(await backup.RestoreFromLocalCommand.CanExecute.FirstAsync());
     }
 
     /// <summary>

@@ -118,13 +118,12 @@ public sealed class AdminDataBackupViewModel : ViewModelBase, IDisposable
             x => x.IsCloudBackupUnavailable,
             (selected, busy, cloudUnavailable) => selected != null && !busy && !cloudUnavailable);
 
-        // Local restores are also blocked while the cloud is unavailable, not just during Demo
-        // Mode or while busy.
+        // Local restores are blocked during Demo Mode or while busy, but do not depend on the
+        // cloud.
         var canRestoreFromLocal = this.WhenAnyValue(
             x => x.IsBusy,
             x => x.IsDemoMode,
-            x => x.IsCloudBackupUnavailable,
-            (busy, demo, cloudUnavailable) => !busy && !demo && !cloudUnavailable);
+            (busy, demo) => !busy && !demo);
 
         // The export button is disabled while the overwrite prompt is open. This stops a second
         // prompt or an export that skips the prompt.
@@ -695,13 +694,13 @@ public sealed class AdminDataBackupViewModel : ViewModelBase, IDisposable
         try
         {
             await ReloadCloudBackupsListAsync().ConfigureAwait(false);
-            // This runs off the UI thread after ConfigureAwait(false). SetCloudBackupUnreachable
-            // raises property changes directly from here.
-            SetCloudBackupUnreachable(false);
+            // This runs off the UI thread after ConfigureAwait(false), so the property changes
+            // raised by SetCloudBackupUnreachable are marshalled to the UI thread.
+            await RunOnUiThreadAsync(() => SetCloudBackupUnreachable(false));
         }
         catch (Exception ex)
         {
-            SetCloudBackupUnreachable(true);
+            await RunOnUiThreadAsync(() => SetCloudBackupUnreachable(true));
             await RunOnUiThreadAsync(() =>
             {
                 CloudBackups.Clear();
@@ -1116,9 +1115,11 @@ public sealed class AdminDataBackupViewModel : ViewModelBase, IDisposable
         if (_b2Config != null)
         {
             var retentionService = new B2RetentionService();
+            // ConfigureAwait(true) resumes on the UI thread, since the prompt below and the apply
+            // after it set bound properties.
             (int before, int after) = await retentionService
                 .PreviewReconcileAsync(_b2Config, interval, clamped)
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
 
             // The admin is asked to confirm only when the preview shows that backups would be
             // deleted. For example, a before of 12 and an after of 10 shows the prompt, while
