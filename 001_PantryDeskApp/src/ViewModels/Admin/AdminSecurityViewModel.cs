@@ -272,13 +272,21 @@ public sealed class AdminSecurityViewModel : ViewModelBase
             }
 
             AuthRoleRepository.ChangeRolePasswordAsAdmin(connection, SelectedRole, NewPassword);
+            string? passphraseError = null;
 
             // For Admin the new password also becomes the backup passphrase, so later encrypted
             // backups use it.
             if (string.Equals(SelectedRole, "Admin", StringComparison.Ordinal) && _passphraseService is not null)
             {
-                CloudBackupCoordinator.PersistAdminPassphrase(_passphraseService, _passphraseStore, NewPassword);
-                _onAdminPassphraseChanged?.Invoke();
+                try
+                {
+                    CloudBackupCoordinator.PersistAdminPassphrase(_passphraseService, _passphraseStore, NewPassword);
+                    _onAdminPassphraseChanged?.Invoke();
+                }
+                catch (Exception ex)
+                {
+                    passphraseError = ex.Message;
+                }
             }
 
             CurrentPassword = string.Empty;
@@ -293,6 +301,14 @@ public sealed class AdminSecurityViewModel : ViewModelBase
             if (string.Equals(SelectedRole, "Admin", StringComparison.Ordinal))
             {
                 successMessage += " Older encrypted backups still require the previous Admin password to restore.";
+            }
+
+            if (passphraseError is not null)
+            {
+                SetPasswordStatus(
+                    $"Password for {SelectedRole} role changed, but the backup passphrase could not be updated: " + passphraseError,
+                    false);
+                return;
             }
 
             SetPasswordStatus(successMessage, true);
