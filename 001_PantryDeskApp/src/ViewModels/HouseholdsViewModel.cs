@@ -54,7 +54,7 @@ public sealed class HouseholdsViewModel : ViewModelBase
             // deactivation, so a late result from a load that was dropped is not observed.
             var load = Observable.FromAsync(LoadAllHouseholdsAsync)
                 .ObserveOn(RxSchedulers.MainThreadScheduler)
-                .Subscribe();
+                .Subscribe(_ => { }, ex => System.Diagnostics.Debug.WriteLine(ex));
             disposables.Add(load);
 
             // The throttle waits until typing pauses for 200 ms before filtering, so the list is
