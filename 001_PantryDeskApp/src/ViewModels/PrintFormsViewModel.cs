@@ -138,6 +138,7 @@ public sealed class PrintFormsViewModel : ViewModelBase
             if (tempPdfPath != null && File.Exists(tempPdfPath))
             {
                 SetStatus($"Could not open PDF for printing. File saved to:\n{tempPdfPath}\n\nError: {ex.Message}", false);
+                tempPdfPath = null;
             }
             else
             {
