@@ -179,6 +179,20 @@ public sealed class ReportsTests : ShellTestBase
 
         await yearly.PrintCommand.Execute();
         Assert.Contains("Statistics Report", (await OpenedPdf("YearlyReport-")).Text);
+
+        // A period that starts mid-month holds that month twice: both Julys count in the July bar.
+        var firstYear = DateTime.Today.Year - 2;
+        using (var connection = DatabaseManager.GetConnection())
+        {
+            ConfigRepository.SetValue(connection, "reporting_period_start_month", "7");
+            ConfigRepository.SetValue(connection, "reporting_period_start_day", "15");
+        }
+        await Visit(ada, new DateTime(firstYear, 7, 20));
+        await Visit(grace, new DateTime(firstYear + 1, 7, 10));
+        yearly.SelectedYear = firstYear;
+        await WaitFor<string>(() => yearly.ReportingPeriodDisplay.StartsWith($"Jul 15, {firstYear}", StringComparison.Ordinal) ? "" : null);
+        Assert.Equal(2, yearly.CompletedServices);
+        Assert.Equal(2, ((LiveChartsCore.SkiaSharpView.ColumnSeries<double>)yearly.MonthlyVisitsSeries[0]).Values!.ElementAt(6));
     }
 
     [AvaloniaFact]

@@ -525,19 +525,19 @@ ReportChartEmptyMessageMixin.DealFullStatisticsCharts(
     private void BuildMonthlyVisitsChart(Int32 year, IReadOnlyList<MonthlyVisitsTrend> monthlyTrend)
     {
         // Month strings that do not parse as "yyyy-MM" are skipped. The key is the calendar month
-        // only, so if the reporting period spans two calendar years, the same month number from
-        // both years collides and ToDictionary throws. That exception is caught by ReloadCharts
-        // and resets all charts.
+        // only, so if the reporting period spans two calendar years, the counts for the same month
+        // number from both years are added together into one bar.
         var countsByMonth = monthlyTrend
           .Where(t => DateTime.TryParseExact(
               t.Month + "-01", "yyyy-MM-dd",
               null,
               System.Globalization.DateTimeStyles.None, out _))
-          .ToDictionary(
+          .GroupBy(
               t => DateTime.ParseExact(
                   t.Month + "-01", "yyyy-MM-dd",
                   null).Month,
-              t => (Double)t.Count);
+              t => (Double)t.Count)
+          .ToDictionary(g => g.Key, g => g.Sum());
 
         // All twelve months are always present, with missing months as zero, so the bars stay
         // aligned with the fixed Jan–Dec labels.
