@@ -343,8 +343,9 @@ public sealed class ServiceEventEditorModalViewModel : ViewModelBase
         _form.ClearSaveErrorMessage();
         try
         {
-            // ConfigureAwait(false) means the lines after this may run off the UI thread.
-            var state = await _pendingLoad().ConfigureAwait(false);
+            // ConfigureAwait(true) resumes on the UI context, since the following lines update
+            // bound state.
+            var state = await _pendingLoad().ConfigureAwait(true);
             _form.ApplyEditorState(state, state.ScheduledForMemberId);
         }
         catch (Exception ex)
