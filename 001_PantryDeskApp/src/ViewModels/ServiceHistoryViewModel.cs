@@ -370,9 +370,9 @@ public sealed class ServiceHistoryViewModel : ViewModelBase
 
     private async Task LoadEventsAsync()
     {
-        // This set happens on whatever thread calls the method. The reset in finally is always
+        // This set is marshalled to the UI thread. The reset in finally is always
         // marshalled to the UI thread, even when the load throws.
-        IsLoading = true;
+        await Dispatcher.UIThread.InvokeAsync(() => IsLoading = true);
         try
         {
             var (rows, summary) = await Task.Run(LoadEventsAndSummaryFromDatabase).ConfigureAwait(false);
