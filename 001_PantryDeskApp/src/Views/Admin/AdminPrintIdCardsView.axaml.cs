@@ -20,7 +20,7 @@ public partial class AdminPrintIdCardsView : ActivatableUserControl<AdminPrintId
 
         // An empty box commits 0 and fractions are truncated. Clipping is off in the XAML, so
         // out-of-range entries reach the view model, which settles the final value.
-        var value = control.Value.HasValue ? (int)control.Value.Value : 0;
+        var value = control.Value.HasValue ? (int)System.Math.Clamp(control.Value.Value, int.MinValue, int.MaxValue) : 0;
         ViewModel.CommitNumberToPrint(value);
 
         // Write back only when it differs, so the box shows the value actually committed.
