@@ -64,10 +64,11 @@ public partial class HouseholdProfileModal : ActivatableUserControl<HouseholdPro
                                 {
                                     new MaterialIcon()
                                     {
-                                        // The heart binds straight to IsFavorite as a boolean. The
-                                        // trophy and the expiry label below use IsNotNull instead,
-                                        // so they appear whenever IsHouseholdFavorite is non-null,
-                                        // whatever its value.
+                                        // The heart binds straight to IsFavorite as a boolean, and
+                                        // the trophy binds straight to IsHouseholdFavorite. The
+                                        // expiry label below uses IsNotNull instead, so it appears
+                                        // whenever IsHouseholdFavorite is non-null, whatever its
+                                        // value.
                                         Kind = MaterialIconKind.Heart,
                                         Width = 18, Height = 18,
                                         Foreground = (IBrush?)Resource("RoosterBrush"),
@@ -82,7 +83,7 @@ public partial class HouseholdProfileModal : ActivatableUserControl<HouseholdPro
                                         Foreground = (IBrush?)Resource("WheatBrush"),
                                         VerticalAlignment = VerticalAlignment.Center,
                                         [!MaterialIcon.IsVisibleProperty] =
-                                            new Avalonia.Data.Binding("IsHouseholdFavorite") { Converter = ObjectConverters.IsNotNull },
+                                            new Avalonia.Data.Binding("IsHouseholdFavorite"),
                                     },
                                     new TextBlock()
                                     {
