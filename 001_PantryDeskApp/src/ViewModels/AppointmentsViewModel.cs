@@ -49,7 +49,7 @@ public sealed class AppointmentsViewModel : ViewModelBase
             // late load does not outlive the view.
             var reloadSub = Observable.FromAsync(LoadAsync)
                 .ObserveOn(RxSchedulers.MainThreadScheduler)
-                .Subscribe();
+                .Subscribe(_ => { }, ex => System.Diagnostics.Debug.WriteLine(ex));
 
             disposables.Add(reloadSub);
         });

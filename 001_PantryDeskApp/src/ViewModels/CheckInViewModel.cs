@@ -64,7 +64,7 @@ public sealed class CheckInViewModel : ViewModelBase, IDisposable
                     await Appointments.LoadAsync().ConfigureAwait(false);
                 })
                 .ObserveOn(RxSchedulers.MainThreadScheduler)
-                .Subscribe();
+                .Subscribe(_ => { }, ex => System.Diagnostics.Debug.WriteLine(ex));
 
             disposables.Add(loadSub);
 

@@ -88,7 +88,7 @@ public sealed class ServiceHistoryViewModel : ViewModelBase
                 .FromAsync(LoadFilterOptionsAsync)
                 .SelectMany(_ => Observable.FromAsync(LoadEventsAsync))
                 .ObserveOn(RxSchedulers.MainThreadScheduler)
-                .Subscribe());
+                .Subscribe(_ => { }, ex => System.Diagnostics.Debug.WriteLine(ex)));
 
             // WhenAnyValue emits the current values on subscription, so activation also triggers
             // this load after the 300 ms throttle, alongside the initial load above. The throttle
@@ -104,7 +104,7 @@ public sealed class ServiceHistoryViewModel : ViewModelBase
                 .Throttle(TimeSpan.FromMilliseconds(300))
                 .ObserveOn(RxSchedulers.MainThreadScheduler)
                 .SelectMany(_ => Observable.FromAsync(LoadEventsAsync))
-                .Subscribe());
+                .Subscribe(_ => { }, ex => System.Diagnostics.Debug.WriteLine(ex)));
         });
     }
 
