@@ -1038,6 +1038,7 @@ public sealed class HouseholdProfileViewModel : ViewModelBase
                     SetIdCardPrintStatus(
                         "Could not open PDF for printing. File saved to:\n" + tempPath,
                         success: false));
+                tempPath = null;
             }
             else
             {
@@ -1065,6 +1066,7 @@ public sealed class HouseholdProfileViewModel : ViewModelBase
                         + "\n\nError: "
                         + ex.Message,
                         success: false));
+                tempPath = null;
             }
             else
             {

@@ -553,6 +553,7 @@ public sealed class AdminPrintIdCardsViewModel : ViewModelBase, IDisposable
                 await Dispatcher.UIThread.InvokeAsync(() =>
                     SetPrintStatus(
                         $"Could not open PDF for printing. File saved to:\n{tempPath}", false));
+                tempPath = null;
             }
             else
             {
@@ -579,6 +580,7 @@ public sealed class AdminPrintIdCardsViewModel : ViewModelBase, IDisposable
                     SetPrintStatus(
                         $"Could not open PDF for printing. File saved to:\n{tempPath}\n\nError: {ex.Message}",
                         false));
+                tempPath = null;
             }
             else
             {
@@ -598,8 +600,7 @@ public sealed class AdminPrintIdCardsViewModel : ViewModelBase, IDisposable
             await Dispatcher.UIThread.InvokeAsync(RefreshPrintIdCardsTab);
         }
 
-        // Cleanup runs even on failure, so a saved path shown in an error message stays valid for
-        // only about ten seconds.
+        // A path shown for printing by hand is not cleaned up.
         if (tempPath != null)
             ScheduleTempFileCleanup(tempPath);
     }
