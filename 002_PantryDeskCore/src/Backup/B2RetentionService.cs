@@ -97,10 +97,9 @@ namespace PantryDeskCore.Backup {
             await PruneOldestPeriodsWhileOverLimitAsync(config, backups, retentionCount).ConfigureAwait(false);
         }
 
-        public async Task<(int objectsToDelete, int periodsRemaining)> PreviewReconcileAsync(B2BackupConfig config, BackupRetentionInterval interval, int retentionCount) {
+        public async Task<(int currentObjectCount, int periodsRemaining)> PreviewReconcileAsync(B2BackupConfig config, BackupRetentionInterval interval, int retentionCount) {
             var inventory = await ListInventoryAsync(config, interval).ConfigureAwait(false);
-            // This counts every inventory object, not only the ones that a reconcile would delete.
-            int objectsToDelete = inventory.Count;
+            int currentObjectCount = inventory.Count;
 
             int periodCount = inventory.GroupBy(b => b.RetentionPeriod).ToList().Count;
 
@@ -110,7 +109,7 @@ namespace PantryDeskCore.Backup {
                 periodCount--;
             }
 
-            return (objectsToDelete, periodCount);
+            return (currentObjectCount, periodCount);
         }
 
         private static async Task PruneOldestPeriodsWhileOverLimitAsync(

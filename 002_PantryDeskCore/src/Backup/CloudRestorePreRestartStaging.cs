@@ -34,15 +34,15 @@ namespace PantryDeskCore.Backup
 
             try
             {
-                var blob = await restore.DownloadEncryptedBlobToFileAsync(entry, config, tempPath, progress, cancellationToken)
+                var metadata = await restore.DownloadEncryptedBlobToFileAsync(entry, config, tempPath, progress, cancellationToken)
                     .ConfigureAwait(false);
 
                 File.Move(tempPath, DatabaseRestorePaths.EncryptedStagingPath, overwrite: true);
 
                 var request = PendingRestoreRequestFactory.FromCloudBackup(entry);
                 request.StagedEncryptedBlobPath = DatabaseRestorePaths.EncryptedStagingPath;
-                request.StagedMachineId = blob.MachineId;
-                request.StagedTimestampUtcIso = blob.TimestampUtcIso;
+                request.StagedMachineId = metadata.MachineId;
+                request.StagedTimestampUtcIso = metadata.TimestampUtcIso;
                 return request;
             }
             catch

@@ -66,7 +66,7 @@ public static class CitySuggestionService
             // Valid city+zip pairs: trimmed, non-empty, and city name <= 100 chars.
             // First occurrence wins: so the bare city list (no zip) gets the canonical zip
             // instead of a zip from a random duplicate.
-            var hardcodedCitySet = new System.Collections.Generic.HashSet<string>(
+            var hardcodedZips = new System.Collections.Generic.HashSet<string>(
                 StringComparer.Ordinal) { "98596", "98593", "98581" };
             // This is pre-seeded with the hardcoded city names, so household rows never add a
             // second zip for them. The comparison ignores case, so "VADER" matches "Vader".
@@ -97,7 +97,7 @@ public static class CitySuggestionService
                     continue;
                 }
 
-                bool isCanonicalCity = hardcodedCitySet.Contains(trimmedZip) && seenCities.Contains(normalizedCity);
+                bool isCanonicalCity = hardcodedZips.Contains(trimmedZip) && seenCities.Contains(normalizedCity);
                 if (isCanonicalCity)
                 {
                     continue;

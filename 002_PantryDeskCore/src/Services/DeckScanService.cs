@@ -78,8 +78,8 @@ public sealed class DeckScanService
                 CreatedAt = DateTime.UtcNow
             };
 
-            var id = ServiceEventRepository.Create(connection, evt);
-            return Task.FromResult(DeckScanResult.Success(id));
+            var createdEvent = ServiceEventRepository.Create(connection, evt);
+            return Task.FromResult(DeckScanResult.Success(createdEvent));
         }
         catch (Exception ex)
         {
