@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Microsoft.Data.Sqlite;
+using PantryDeskCore.Data;
 
 namespace PantryDeskCore.Backup;
 
@@ -346,10 +347,11 @@ public sealed class BackupRestoreService
                 "SELECT value FROM config WHERE key = 'schema_version' LIMIT 1",
                 connection);
             var schemaVersionText = schemaCommand.ExecuteScalar()?.ToString();
-            // Only schema version 14 or newer is accepted; non-numeric or missing values fail too.
+            // Only the minimum supported schema version or newer is accepted; non-numeric or
+            // missing values fail too.
             if (schemaVersionText is null
                 || !int.TryParse(schemaVersionText, out var schemaVersion)
-                || schemaVersion < 14)
+                || schemaVersion < DatabaseMigrator.MinimumSupportedSchemaVersion)
             {
                 throw new InvalidOperationException(
                     $"Schema version {schemaVersionText ?? "(missing)"} is not supported.");

@@ -38,8 +38,7 @@ public static class CloudBackupCoordinator
             return false;
         }
 
-        // Cast makes this use the type's equality operator for a null check.
-        if (b2Config == (B2BackupConfig?)null)
+        if (b2Config == null)
         {
             return false;
         }

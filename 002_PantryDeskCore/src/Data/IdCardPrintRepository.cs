@@ -113,8 +113,8 @@ public static class IdCardPrintRepository
 
                 for (var codeNum = startCodeNum; codeNum <= endCodeNum; codeNum++)
                 {
-                    ((SqliteParameter)command.Parameters["@batch_id"]).Value = batchId;
-                    ((SqliteParameter)command.Parameters["@household_code"]).Value = FormatHouseholdCode(codeNum);
+                    command.Parameters["@batch_id"].Value = batchId;
+                    command.Parameters["@household_code"].Value = FormatHouseholdCode(codeNum);
 
                     command.ExecuteNonQuery();
                 }
