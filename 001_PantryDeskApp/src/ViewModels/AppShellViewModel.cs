@@ -232,14 +232,14 @@ public sealed class AppShellViewModel : ReactiveObject
             }
         }
 
-        DateTime? localDate;
+        DateTime? lastLocal;
         try
         {
-            localDate = LocalUsbBackupService.GetLastManualBackupTime();
+            lastLocal = LocalUsbBackupService.GetLastManualBackupTime();
         }
         catch
         {
-            localDate = null;
+            lastLocal = null;
         }
 
         // All three properties are applied in one dispatcher call, so the status bar never mixes
@@ -248,7 +248,7 @@ public sealed class AppShellViewModel : ReactiveObject
         {
             IsCloudDirty = dirty;
             LastCloudBackupTime = lastCloud;
-            LastLocalBackupTime = localDate;
+            LastLocalBackupTime = lastLocal;
         });
     }
 }

@@ -44,10 +44,10 @@ public sealed class AdminDataBackupViewModel : ViewModelBase, IDisposable
     private string _exportFolderPath = string.Empty;
     private string? _pendingLocalRestorePath;
     private bool _pendingRestoreIsCloud;
-    private int _cloudBackupRetentionCount = 10;
-    private int _localBackupRetentionCount = 10;
+    private int _cloudBackupRetentionCount = BackupRetentionSettings.DefaultRetentionCount;
+    private int _localBackupRetentionCount = BackupRetentionSettings.DefaultRetentionCount;
     private string _cloudRetentionInterval = "Daily";
-    private string _backupIntervalText = 15.ToString(CultureInfo.InvariantCulture);
+    private string _backupIntervalText = CloudBackupSettings.DefaultBackupIntervalMinutes.ToString(CultureInfo.InvariantCulture);
     private bool _automaticCloudBackupEnabled = true;
     private bool _isConfirmRetentionChangeVisible;
     private string _retentionChangePrompt = string.Empty;

@@ -68,11 +68,11 @@ public sealed class AdminPrintIdCardsViewModel : ViewModelBase, IDisposable
             ExecutePrintIdCardsAsync,
             canPrint);
 
-        var canOpenIndividual = this.WhenAnyValue(x => x.SelectedHistoryEntryKey)
+        var hasSelectedHistoryEntry = this.WhenAnyValue(x => x.SelectedHistoryEntryKey)
             .Select(key => !string.IsNullOrEmpty(key));
         RequestDeleteHistoryEntryCommand = ReactiveCommand.Create(
             ExecuteRequestDeleteHistoryEntry,
-            canOpenIndividual);
+            hasSelectedHistoryEntry);
 
         ShowResetAllConfirmCommand = ReactiveCommand.Create(ShowResetAllConfirm);
 
@@ -406,8 +406,8 @@ public sealed class AdminPrintIdCardsViewModel : ViewModelBase, IDisposable
         var finish = FormatHouseholdCode(end);
         // Each household gets CardsPerHousehold cards, so 64 households with 2 cards each gives
         // 128 cards, while pages are counted by households at 8 per page: 64 → 8 pages.
-        var idCardPages = NumberToPrint * CardsPerHousehold;
-        var cardsWord = idCardPages == 1 ? "1 card" : $"{idCardPages} cards";
+        var cardCount = NumberToPrint * CardsPerHousehold;
+        var cardsWord = cardCount == 1 ? "1 card" : $"{cardCount} cards";
         var householdsWord = NumberToPrint == 1 ? "1 household" : $"{NumberToPrint} households";
         var printPages = NumberToPrint / BulkIdCardsPerPage;
         var pagesWord = printPages == 1 ? "1 page" : $"{printPages} pages";

@@ -35,7 +35,7 @@ public sealed class AdminSecurityViewModel : ViewModelBase
     /// <summary>
     /// Default of 30 minutes, used on first run or if loading the stored value fails.
     /// </summary>
-    private string _idleTimeoutText = 30.ToString(CultureInfo.InvariantCulture);
+    private string _idleTimeoutText = CloudBackupSettings.DefaultIdleTimeoutMinutes.ToString(CultureInfo.InvariantCulture);
     private bool _idleTimeoutEnabled = true;
 
     public AdminSecurityViewModel(

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Avalonia.Threading;
 using Microsoft.Data.Sqlite;
 using PantryDeskApp.Services;
+using PantryDeskCore.Branding;
 using PantryDeskCore.Data;
 using PantryDeskCore.Helpers;
 using PantryDeskCore.Models;
@@ -469,7 +470,7 @@ public sealed class MonthlyStatisticsViewModel : ViewModelBase
             {
                 Labels = labels,
                 LabelsRotation = labels.Length > 12 ? 35 : 0,
-                LabelsPaint = new SolidColorPaint(new SKColor(61, 47, 34)),
+                LabelsPaint = new SolidColorPaint(new SKColor(BrandColors.SoilRed, BrandColors.SoilGreen, BrandColors.SoilBlue)),
                 TextSize = 11
             }
         };
@@ -481,7 +482,7 @@ public sealed class MonthlyStatisticsViewModel : ViewModelBase
                 // A floor of zero keeps small counts from being drawn against an auto-scaled
                 // baseline.
                 MinLimit = 0,
-                LabelsPaint = new SolidColorPaint(new SKColor(61, 47, 34)),
+                LabelsPaint = new SolidColorPaint(new SKColor(BrandColors.SoilRed, BrandColors.SoilGreen, BrandColors.SoilBlue)),
                 SeparatorsPaint = new SolidColorPaint(new SKColor(224, 216, 196)) { StrokeThickness = 1 },
                 TextSize = 12
             }
@@ -521,7 +522,7 @@ public sealed class MonthlyStatisticsViewModel : ViewModelBase
             {
                 Labels = labels,
                 LabelsRotation = daysInMonth > 20 ? 35 : 0,
-                LabelsPaint = new SolidColorPaint(new SKColor(61, 47, 34)),
+                LabelsPaint = new SolidColorPaint(new SKColor(BrandColors.SoilRed, BrandColors.SoilGreen, BrandColors.SoilBlue)),
                 TextSize = 11
             }
         };
@@ -531,7 +532,7 @@ public sealed class MonthlyStatisticsViewModel : ViewModelBase
             new Axis
             {
                 MinLimit = 0,
-                LabelsPaint = new SolidColorPaint(new SKColor(61, 47, 34)),
+                LabelsPaint = new SolidColorPaint(new SKColor(BrandColors.SoilRed, BrandColors.SoilGreen, BrandColors.SoilBlue)),
                 SeparatorsPaint = new SolidColorPaint(new SKColor(224, 216, 196)) { StrokeThickness = 1 },
                 TextSize = 12
             }

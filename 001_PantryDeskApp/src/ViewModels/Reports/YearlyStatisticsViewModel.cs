@@ -16,6 +16,7 @@ using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
 using PantryDeskApp.Helpers;
 using PantryDeskCore.Backup;
+using PantryDeskCore.Branding;
 using PantryDeskCore.Data;
 using PantryDeskCore.Helpers;
 using PantryDeskCore.Models;
@@ -565,7 +566,7 @@ ReportChartEmptyMessageMixin.DealFullStatisticsCharts(
       new()
       {
         Labels = new[] { "Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec" },
-        LabelsPaint = new SolidColorPaint(new SKColor(61, 47, 34)),
+        LabelsPaint = new SolidColorPaint(new SKColor(BrandColors.SoilRed, BrandColors.SoilGreen, BrandColors.SoilBlue)),
         TextSize = 12
       }
         };
@@ -576,7 +577,7 @@ ReportChartEmptyMessageMixin.DealFullStatisticsCharts(
       {
         // The axis is pinned at zero so small counts are not drawn from a raised baseline.
         MinLimit = 0,
-        LabelsPaint = new SolidColorPaint(new SKColor(61, 47, 34)),
+        LabelsPaint = new SolidColorPaint(new SKColor(BrandColors.SoilRed, BrandColors.SoilGreen, BrandColors.SoilBlue)),
         SeparatorsPaint = new SolidColorPaint(new SKColor(224, 216, 196)) { StrokeThickness = 1 },
         TextSize = 12
       }
@@ -616,7 +617,7 @@ ReportChartEmptyMessageMixin.DealFullStatisticsCharts(
       {
         Labels = labels,
         LabelsRotation = labels.Length > 12 ? 35 : 0,
-        LabelsPaint = new SolidColorPaint(new SKColor(61, 47, 34)),
+        LabelsPaint = new SolidColorPaint(new SKColor(BrandColors.SoilRed, BrandColors.SoilGreen, BrandColors.SoilBlue)),
         TextSize = 11
       }
         };
@@ -626,7 +627,7 @@ ReportChartEmptyMessageMixin.DealFullStatisticsCharts(
       new()
       {
         MinLimit = 0,
-        LabelsPaint = new SolidColorPaint(new SKColor(61, 47, 34)),
+        LabelsPaint = new SolidColorPaint(new SKColor(BrandColors.SoilRed, BrandColors.SoilGreen, BrandColors.SoilBlue)),
         SeparatorsPaint = new SolidColorPaint(new SKColor(224, 216, 196)) { StrokeThickness = 1 },
         TextSize = 12
       }
