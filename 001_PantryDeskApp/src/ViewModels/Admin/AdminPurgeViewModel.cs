@@ -265,11 +265,11 @@ public sealed class AdminPurgeViewModel : ViewModelBase
 
                 // The awaits resume on the UI thread: IsBusy drives the commands' CanExecute and the
                 // preview modal is hidden at the end, both of which only the UI thread may touch.
-                var encryptedPreFirst = await _b2BackupService.EncryptFileAsync(snapshotPath, passphrase).ConfigureAwait(true);
+                var encryptedSnapshot = await _b2BackupService.EncryptFileAsync(snapshotPath, passphrase).ConfigureAwait(true);
                 // Local-time stamp to the second, e.g. "pre-purge-20240305T142210.enc", so two
                 // purges on the same day do not share a blob name.
-                var nameFirst = "pre-purge-" + DateTime.Now.ToString("yyyyMMddTHHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".enc";
-                await _b2BackupService.UploadAsync(encryptedPreFirst, nameFirst, _b2Config).ConfigureAwait(true);
+                var snapshotBlobName = "pre-purge-" + DateTime.Now.ToString("yyyyMMddTHHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".enc";
+                await _b2BackupService.UploadAsync(encryptedSnapshot, snapshotBlobName, _b2Config).ConfigureAwait(true);
             }
             finally
             {
