@@ -8,7 +8,7 @@ namespace PantryDeskApp.Services;
 
 /// <summary>
 /// Background loop: when enabled, wakes every <see cref="CloudBackupSettings.GetBackupIntervalMinutes"/>,
-/// runs a Tier 3 cloud backup if PantryDesk data changed since last successful backup.
+/// runs a cloud backup if PantryDesk data changed since last successful backup.
 /// </summary>
 public sealed class CloudBackupIntervalService : IDisposable
 {
