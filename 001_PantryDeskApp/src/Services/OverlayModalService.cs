@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
-using PantryDeskApp.Services;
 using PantryDeskApp.ViewModels;
 using PantryDeskApp.ViewModels.Admin;
 using PantryDeskApp.ViewModels.Reports;

@@ -101,7 +101,7 @@ namespace PantryDeskCore.Backup {
             var inventory = await ListInventoryAsync(config, interval).ConfigureAwait(false);
             int currentObjectCount = inventory.Count;
 
-            int periodCount = inventory.GroupBy(b => b.RetentionPeriod).ToList().Count;
+            int periodCount = inventory.GroupBy(b => b.RetentionPeriod).Count();
 
             // Equivalent to min(periodCount, retentionCount). With 14 periods and a limit of 10,
             // the result is 10.
