@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Microsoft.Data.Sqlite;
@@ -11,7 +12,6 @@ using PantryDeskCore.Models;
 using PantryDeskCore.Security;
 using PantryDeskCore.Services;
 using ReactiveUI;
-using ReactiveUIUnit = System.Reactive.Unit;
 
 namespace PantryDeskApp.ViewModels.Admin;
 
@@ -304,27 +304,27 @@ public sealed class AdminPantrySettingsViewModel : ViewModelBase
         private set => this.RaiseAndSetIfChanged(ref _scheduleStatusIsSuccess, value);
     }
 
-    public ReactiveCommand<ReactiveUIUnit, ReactiveUIUnit> SavePantryInfoCommand { get; }
+    public ReactiveCommand<Unit, Unit> SavePantryInfoCommand { get; }
 
-    public ReactiveCommand<ReactiveUIUnit, ReactiveUIUnit> SaveReportingPeriodStartCommand { get; }
+    public ReactiveCommand<Unit, Unit> SaveReportingPeriodStartCommand { get; }
 
-    public ReactiveCommand<ReactiveUIUnit, ReactiveUIUnit> AddScheduleCommand { get; }
+    public ReactiveCommand<Unit, Unit> AddScheduleCommand { get; }
 
-    public ReactiveCommand<ReactiveUIUnit, ReactiveUIUnit> EditScheduleCommand { get; }
+    public ReactiveCommand<Unit, Unit> EditScheduleCommand { get; }
 
-    public ReactiveCommand<ReactiveUIUnit, ReactiveUIUnit> SaveScheduleCommand { get; }
+    public ReactiveCommand<Unit, Unit> SaveScheduleCommand { get; }
 
-    public ReactiveCommand<ReactiveUIUnit, ReactiveUIUnit> RemoveScheduleCommand { get; }
+    public ReactiveCommand<Unit, Unit> RemoveScheduleCommand { get; }
 
-    public ReactiveCommand<ReactiveUIUnit, ReactiveUIUnit> ConfirmRemoveCommand { get; }
+    public ReactiveCommand<Unit, Unit> ConfirmRemoveCommand { get; }
 
-    public ReactiveCommand<ReactiveUIUnit, ReactiveUIUnit> CancelScheduleEditorCommand { get; }
+    public ReactiveCommand<Unit, Unit> CancelScheduleEditorCommand { get; }
 
-    public ReactiveCommand<ReactiveUIUnit, ReactiveUIUnit> CancelRemoveCommand { get; }
+    public ReactiveCommand<Unit, Unit> CancelRemoveCommand { get; }
 
-    public ReactiveCommand<int, ReactiveUIUnit> ToggleEditorMonthCommand { get; }
+    public ReactiveCommand<int, Unit> ToggleEditorMonthCommand { get; }
 
-    public ReactiveCommand<int, ReactiveUIUnit> ToggleEditorOccurrenceCommand { get; }
+    public ReactiveCommand<int, Unit> ToggleEditorOccurrenceCommand { get; }
 
     /// <summary>
     /// Each call flips membership, so the collection never holds duplicates. The toggle buttons are
