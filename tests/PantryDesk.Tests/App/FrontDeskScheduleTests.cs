@@ -92,6 +92,12 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
     public async Task AppointmentsAreBookedListedCompletedCancelledAndMarkedNoShow()
     {
         var household = await CoreJobsTests.CreateHouseholdAsync();
+        // No pantry days, so a booking never lands on one (it would be saved as a pantry-day visit).
+        using (var connection = DatabaseManager.GetConnection())
+        {
+            foreach (var schedule in PantryScheduleRepository.GetAll(connection)) PantryScheduleRepository.Delete(connection, schedule.Id);
+            foreach (var pantryDay in PantryDayRepository.GetAll(connection)) PantryDayRepository.Delete(connection, pantryDay.Id);
+        }
         Overlay();
         var appointments = new AppointmentsViewModel(AppModel);
         Activate(appointments);
