@@ -251,7 +251,7 @@ public sealed class AdminPurgeViewModel : ViewModelBase
                 // The snapshot is taken and uploaded before any row is deleted; if any step here
                 // throws, control skips the purge below, so data is never removed without a cloud
                 // copy.
-                await _b2BackupService.TakeSnapshotAsync(snapshotPath).ConfigureAwait(false);
+                await _b2BackupService.TakeSnapshotAsync(snapshotPath).ConfigureAwait(true);
 
                 CloudBackupCoordinator.TryUnlockFromStore(_passphraseService, _passphraseStore);
                 var passphrase = _passphraseService.GetPassphrase();
