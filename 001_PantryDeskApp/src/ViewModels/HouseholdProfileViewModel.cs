@@ -559,7 +559,7 @@ public sealed class HouseholdProfileViewModel : ViewModelBase
                 // Set before the awaited call so the state and code writes below do not mark a
                 // brand-new form dirty.
                 _suppressDirtyTracking = true;
-                var nextCode = await _creationService.GetNextHouseholdCodeAsync().ConfigureAwait(false);
+                var nextCode = await _creationService.GetNextHouseholdCodeAsync().ConfigureAwait(true);
                 HouseholdCode = string.IsNullOrEmpty(nextCode) ? "—" : nextCode;
                 PrimaryMemberName = "—";
                 CityZip.StateText = "WA";
@@ -572,7 +572,7 @@ public sealed class HouseholdProfileViewModel : ViewModelBase
                 return;
             }
 
-            var data = await _profileService.LoadAsync(HouseholdId).ConfigureAwait(false);
+            var data = await _profileService.LoadAsync(HouseholdId).ConfigureAwait(true);
             if (data is null)
             {
                 SaveErrorMessage = "Household not found.";
@@ -1345,7 +1345,7 @@ public sealed class HouseholdProfileViewModel : ViewModelBase
                 household.Members,
                 AllServiceHistory.ToList());
 
-            await _profileService.SaveAsync(data).ConfigureAwait(false);
+            await _profileService.SaveAsync(data).ConfigureAwait(true);
             IsDirty = false;
             _completion.TrySetResult(true);
         }
@@ -1415,7 +1415,7 @@ public sealed class HouseholdProfileViewModel : ViewModelBase
 
         try
         {
-            var validation = await _creationService.ValidateAsync(request).ConfigureAwait(false);
+            var validation = await _creationService.ValidateAsync(request).ConfigureAwait(true);
             if (!validation.IsValid)
             {
                 SaveErrorMessage = string.Join(
@@ -1427,7 +1427,7 @@ public sealed class HouseholdProfileViewModel : ViewModelBase
             // Notes typed before the household existed are written only after it is created,
             // because they need the new id. The new-household modal is hidden before the
             // create-event prompt is shown.
-            var created = await _creationService.CreateAsync(request).ConfigureAwait(false);
+            var created = await _creationService.CreateAsync(request).ConfigureAwait(true);
             PersistPendingNotes(created.Id);
             IsDirty = false;
             _completion.TrySetResult(true);
