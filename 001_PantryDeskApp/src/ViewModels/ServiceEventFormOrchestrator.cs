@@ -359,7 +359,7 @@ public sealed class ServiceEventFormOrchestrator : ViewModelBase
                 null);
 
             state = state with { Notes = notes };
-            await _editorService.SaveAsync(state, overrideReason).ConfigureAwait(false);
+            await _editorService.SaveAsync(state, overrideReason).ConfigureAwait(true);
             onSuccess();
         }
         catch (Exception ex)
