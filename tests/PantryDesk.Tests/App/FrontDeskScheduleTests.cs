@@ -42,6 +42,23 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
         return modal;
     }
 
+    /// <summary>
+    /// Removes the pantry schedule and its days, so a booking on any date is saved as an appointment
+    /// (one on a pantry day would be saved as a pantry-day visit).
+    /// </summary>
+    private static void RemovePantryDays()
+    {
+        using var connection = DatabaseManager.GetConnection();
+        foreach (var schedule in PantryScheduleRepository.GetAll(connection))
+        {
+            PantryScheduleRepository.Delete(connection, schedule.Id);
+        }
+        foreach (var pantryDay in PantryDayRepository.GetAll(connection))
+        {
+            PantryDayRepository.Delete(connection, pantryDay.Id);
+        }
+    }
+
     /// <summary>Add Appointment → member picked → Add, for the given day (tomorrow when null).</summary>
     private async Task<AddAppointmentModalViewModel> BookAsync(AppointmentsViewModel appointments, Household household, DateTime? day = null)
     {
@@ -92,12 +109,7 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
     public async Task AppointmentsAreBookedListedCompletedCancelledAndMarkedNoShow()
     {
         var household = await CoreJobsTests.CreateHouseholdAsync();
-        // No pantry days, so a booking never lands on one (it would be saved as a pantry-day visit).
-        using (var connection = DatabaseManager.GetConnection())
-        {
-            foreach (var schedule in PantryScheduleRepository.GetAll(connection)) PantryScheduleRepository.Delete(connection, schedule.Id);
-            foreach (var pantryDay in PantryDayRepository.GetAll(connection)) PantryDayRepository.Delete(connection, pantryDay.Id);
-        }
+        RemovePantryDays();
         Overlay();
         var appointments = new AppointmentsViewModel(AppModel);
         Activate(appointments);
@@ -143,6 +155,7 @@ public sealed class FrontDeskScheduleTests : ShellTestBase
     public async Task AppointmentInAnAlreadyServedMonthNeedsAnOverrideReason()
     {
         var household = await CoreJobsTests.CreateHouseholdAsync();
+        RemovePantryDays();
         var editor = new ServiceEventEditorService();
         var visit = await editor.LoadForCreateAsync(household.Id, DateOnly.FromDateTime(DateTime.Today.AddDays(1)));
         await editor.SaveAsync(visit with { EventStatus = "Completed", VisitType = "Shop" }, null);
